@@ -78,7 +78,7 @@ public static class DatabaseDump
         // Any existing file is overwritten (append is false) and the text is UTF-8 with a
         // byte-order mark. The writer is disposed, and so flushed, even when an exception leaves
         // the method.
-        await using var w = new StreamWriter(path, false, new UTF8Encoding(true));
+        using var w = new StreamWriter(path, false, new UTF8Encoding(true));
         await w.WriteLineAsync("-- Zrzut bazy `" + schema + "` — MySQLFront");
         await w.WriteLineAsync("-- Serwer: " + provider.EngineLabel + " " + provider.Version.Raw);
         await w.WriteLineAsync($"-- Data: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");

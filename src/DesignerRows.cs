@@ -8,7 +8,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO.Enumeration;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.Versioning;
 using System.Windows.Forms;

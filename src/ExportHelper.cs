@@ -21,7 +21,7 @@ public static class ExportHelper
     {
         // The false argument truncates any existing file, and UTF8Encoding(true) writes a byte
         // order mark at the start.
-        await using var writer = new StreamWriter(path, false, new UTF8Encoding(true));
+        using var writer = new StreamWriter(path, false, new UTF8Encoding(true));
 
         var header = new List<string>();
         for (var i = 0; i < reader.FieldCount; i++)
@@ -56,7 +56,7 @@ public static class ExportHelper
         MySqlDataReader reader, string schema, string tableName, string path,
         CancellationToken token = default)
     {
-        await using var writer = new StreamWriter(path, false, new UTF8Encoding(true));
+        using var writer = new StreamWriter(path, false, new UTF8Encoding(true));
 
         var header = new List<string>();
         for (var i = 0; i < reader.FieldCount; i++)

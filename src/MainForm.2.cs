@@ -92,9 +92,9 @@ public sealed partial class MainForm : LocalizedForm
 
         // ================= Szukaj =================
         var search = new ToolStripMenuItem("&Szukaj");
-        search.DropDownItems.Add(MenuItem("&Szukaj...", Keys.Control | Keys.F, (_, _) => ShowFind(replace: false, withReplace: false)));
+        search.DropDownItems.Add(MenuItem("&Szukaj...", Keys.Control | Keys.F, (_, _) => ShowFind(false, false)));
         // Zastąp passes withReplace: true, while Szukaj passes false for both flags.
-        search.DropDownItems.Add(MenuItem("Zas&tąp...", Keys.Control | Keys.R, (_, _) => ShowFind(replace: false, withReplace: true)));
+        search.DropDownItems.Add(MenuItem("Zas&tąp...", Keys.Control | Keys.R, (_, _) => ShowFind(false, true)));
         search.DropDownItems.Add(MenuItem("Szukaj &następnego", Keys.F3, (_, _) => FindNext()));
         _menu.Items.Add(search);
 
@@ -168,12 +168,12 @@ public sealed partial class MainForm : LocalizedForm
         _miCancelRecord = MenuItem("Anuluj", null, (_, _) => ActiveDataView()?.RevertPublic());
         database.DropDownItems.Add(_miCancelRecord);
         database.DropDownItems.Add(new ToolStripSeparator());
-        // F9 passes selectedOnly: true and starts disabled, while Ctrl+F9 passes false and is
-        // always enabled.
-        _miRun = MenuItem("&Uruchom", Keys.F9, async (_, _) => await RunAsync(selectedOnly: true));
+        // F9 runs the selection or the whole text and starts disabled, while Ctrl+F9 needs a
+        // selection and is always enabled.
+        _miRun = MenuItem("&Uruchom", Keys.F9, async (_, _) => await RunAsync(true));
         _miRun.Enabled = false;
         database.DropDownItems.Add(_miRun);
-        database.DropDownItems.Add(MenuItem("Uruchom &wybrane", Keys.Control | Keys.F9, async (_, _) => await RunAsync(selectedOnly: false)));
+        database.DropDownItems.Add(MenuItem("Uruchom &wybrane", Keys.Control | Keys.F9, async (_, _) => await RunAsync(false)));
         database.DropDownItems.Add(MenuItem("Plan zapytania (&EXPLAIN)", Keys.Control | Keys.E, async (_, _) => await ExplainAsync()));
         database.DropDownItems.Add(new ToolStripSeparator());
         var indexes = new ToolStripMenuItem("&Indeksy");

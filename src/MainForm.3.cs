@@ -10,9 +10,6 @@
 using System.Data;
 using System.Runtime.InteropServices;
 using MySQLFront.Database;
-using MySQLFront.Database.Users;
-using MySQLFront.UI.QueryBuilder;
-using MySQLFront.UI.TableDesigner;
 using MySqlConnector;
 
 namespace MySQLFront;
@@ -160,6 +157,7 @@ public sealed partial class MainForm : LocalizedForm
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
             BackgroundColor = SystemColors.Window,
+            Tag = schema,
         };
         // Docking works from the last added control, so the toolbar goes to the top, the header
         // sits under it and the grid fills what is left. Changing the order of these Add calls
@@ -179,7 +177,7 @@ public sealed partial class MainForm : LocalizedForm
                 // Sizes come as a lookup keyed by table name. A table missing from the lookup gets
                 // blank size cells instead of failing.
                 var sizes = await scope.Provider.GetSchemaTableSizesAsync(schema);
-                var rows = await scope.Provider.GetTablesAsync(schema);
+                var rows = await scope.Provider.GetTableListAsync(schema);
                 // Columns are added without a type, so they hold text. Numbers and dates are
                 // pre-formatted before the rows are added.
                 var dt = new DataTable();
@@ -239,30 +237,30 @@ public sealed partial class MainForm : LocalizedForm
             // When SelectedObjectInGrid finds nothing, a table node is built from the "Nazwa"
             // cell, so views picked this way are still opened as tables.
             NodeInfo? n = SelectedObjectInGrid(grid) ??
-                new NodeInfo(NodeKind.Table, schema, ObjectGridValue(grid, "Nazwa"), "", false);
+                new NodeInfo { Kind = NodeKind.Table, Schema = schema, Name = ObjectGridValue(grid, "Nazwa") };
             OpenDataTab(n);
             return Task.CompletedTask;
         });
         AddItem(menu, "Pokaż definicję (Objekt IDE)", () =>
         {
             OpenIdeTab(SelectedObjectInGrid(grid) ??
-                new NodeInfo(NodeKind.Table, schema, ObjectGridValue(grid, "Nazwa"), "", false));
+                new NodeInfo { Kind = NodeKind.Table, Schema = schema, Name = ObjectGridValue(grid, "Nazwa") });
             return Task.CompletedTask;
         });
         menu.Items.Add(new ToolStripSeparator());
         // LoadAsync is passed as the completion callback, so the list is reloaded after an import.
-        AddItem(menu, "Import danych CSV...", () => ImportCsvAsync(schema, () => LoadAsync()));
+        AddItem(menu, "Import danych CSV...", () => ImportCsvAsync(SelectedObjectInGrid(grid), () => LoadAsync()));
         AddItem(menu, "Eksport do CSV...", () =>
         {
             // Both exports act only when SelectedTableInGrid returns a table; otherwise the menu
             // item does nothing.
             NodeInfo? n = SelectedTableInGrid(grid, schema);
-            return n is null ? Task.CompletedTask : ExportCsvAsync(n);
+            return n is null ? Task.CompletedTask : ExportTableAsync(n, true);
         });
         AddItem(menu, "Eksport do SQL (INSERT)...", () =>
         {
             NodeInfo? n = SelectedTableInGrid(grid, schema);
-            return n is null ? Task.CompletedTask : ExportTableSqlAsync(n);
+            return n is null ? Task.CompletedTask : ExportTableAsync(n, false);
         });
         AddItem(menu, "Kopiuj nazwę", () =>
         {
@@ -274,16 +272,18 @@ public sealed partial class MainForm : LocalizedForm
             return Task.CompletedTask;
         }, Keys.Control | Keys.C);
         menu.Items.Add(new ToolStripSeparator());
-        AddItem(menu, "Nowa tabela...", () => NewTableAsync(schema, false));
-        // These actions read the name cell directly and pass an empty string when no name is
-        // available. How an empty name is handled is up to each called method.
-        AddItem(menu, "Duplikuj tabelę...", () => DuplicateTableAsync(schema, ObjectGridValue(grid, "Nazwa") ?? ""));
-        AddItem(menu, "Usuń", () => DropObjectAsync(schema, ObjectGridValue(grid, "Nazwa") ?? "", false), Keys.Delete);
+        AddItem(menu, "Nowa tabela...", () => NewTableAsync(schema));
+        // These actions act on the selected row; the table-only ones say so for a view, and a
+        // view is dropped with DROP VIEW.
+        AddItem(menu, "Duplikuj tabelę...", () => SelectedTableInGrid(grid, schema) is { } t ? DuplicateTableAsync(t) : Task.CompletedTask);
+        AddItem(menu, "Usuń", () => SelectedObjectInGrid(grid) is { } o
+            ? DropObjectAsync(o, o.Kind == NodeKind.View ? "VIEW" : o.Kind == NodeKind.Sequence ? "SEQUENCE" : "TABLE")
+            : Task.CompletedTask, Keys.Delete);
         AddItem(menu, "Opróżnij (TRUNCATE)...", () =>
-            TruncateOrEmptyObjectAsync(schema, ObjectGridValue(grid, "Nazwa") ?? "", false));
+            SelectedTableInGrid(grid, schema) is { } t ? TruncateTableAsync(t) : Task.CompletedTask);
         menu.Items.Add(new ToolStripSeparator());
-        AddItem(menu, "Zmień nazwę", () => RenameObjectAsync(schema, ObjectGridValue(grid, "Nazwa") ?? "", false), Keys.F2);
-        AddItem(menu, "Właściwości...", () => ShowTablePropertiesAsync(schema, ObjectGridValue(grid, "Nazwa") ?? ""), Keys.Control | Keys.Enter);
+        AddItem(menu, "Zmień nazwę", () => SelectedObjectInGrid(grid) is { } o ? RenameTableAsync(o) : Task.CompletedTask, Keys.F2);
+        AddItem(menu, "Właściwości...", () => SelectedTableInGrid(grid, schema) is { } t ? DesignExistingTableAsync(t) : Task.CompletedTask, Keys.Control | Keys.Enter);
         grid.ContextMenuStrip = menu;
         // Any mouse button pressed on a data row clears the current selection. Presses on the
         // header, where RowIndex is -1, leave the selection as it is.
@@ -295,13 +295,70 @@ public sealed partial class MainForm : LocalizedForm
         grid.CellDoubleClick += async (_, _) => await RunUiActionAsync(() =>
         {
             OpenDataTab(SelectedObjectInGrid(grid) ??
-                new NodeInfo(NodeKind.Table, schema, ObjectGridValue(grid, "Nazwa"), "", false));
+                new NodeInfo { Kind = NodeKind.Table, Schema = schema, Name = ObjectGridValue(grid, "Nazwa") });
             return Task.CompletedTask;
         });
         // The panel is returned right away, and the grid fills in when the load finishes.
         _ = LoadAsync();
         return host;
     }
+
+    /// <summary>
+    /// Obiekt z zaznaczonego wiersza listy obiektów (baza w Tag siatki); rodzaj wynika z kolumny
+    /// „Klasyfikacja”. Null, gdy nic nie jest zaznaczone.
+    /// </summary>
+    private static NodeInfo? SelectedObjectInGrid(DataGridView grid)
+    {
+        if (grid.SelectedRows.Count == 0) return null;
+        DataGridViewRow row = grid.SelectedRows[0];
+        NodeKind kind = row.Cells["Klasyfikacja"].Value?.ToString() switch
+        {
+            "VIEW" or "SYSTEM VIEW" => NodeKind.View,
+            "SEQUENCE" => NodeKind.Sequence,
+            _ => NodeKind.Table,
+        };
+        return new NodeInfo { Kind = kind, Schema = (string)grid.Tag, Name = row.Cells["Nazwa"].Value?.ToString() ?? "" };
+    }
+
+    /// <summary>Zaznaczona tabela; dla widoku lub sekwencji mówi, że operacja dotyczy tabel.</summary>
+    private NodeInfo? SelectedTableInGrid(DataGridView grid, string schema)
+    {
+        NodeInfo? n = SelectedObjectInGrid(grid);
+        if (n is null || n.Kind == NodeKind.Table) return n;
+        UiMessageBox.Show(this, $"Obiekt {schema}.{n.Name} nie jest tabelą.", "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return null;
+    }
+
+    private static string? ObjectGridValue(DataGridView grid, string column) => grid.CurrentRow?.Cells[column].Value?.ToString();
+
+    private static string? GridValue(DataGridView grid, int row, string column) => grid.Rows[row].Cells[column].Value?.ToString();
+
+    private void OpenDataTab(NodeInfo info)
+    {
+        _activeObject = info;
+        SetMode(ViewMode.Data);
+    }
+
+    private void OpenIdeTab(NodeInfo info)
+    {
+        _activeObject = info;
+        SetMode(ViewMode.ObjectIde);
+    }
+
+    /// <summary>Schowek bywa zajęty przez inny program; błąd trafia wtedy na pasek stanu.</summary>
+    private void TryClipboardSetText(Action set)
+    {
+        try { set(); }
+        catch (ExternalException e) { Status(e.Message); }
+    }
+
+    private void Status(string text) => _lbl.Text = text;
+
+    private static string ReplicationThreadText(string? state, string? running) =>
+        string.IsNullOrEmpty(state) ? running ?? "" : $"{running} ({state})";
+
+    private static string ReplicationSource(Dictionary<string, string?> values) =>
+        values.GetValueOrDefault("Source_Host") ?? values.GetValueOrDefault("Master_Host") ?? "(replikacja)";
 
     /// <summary>
     /// Lista użytkowników i ról serwera (zakładka „Objekty", gałąź „Użytkownicy"):
@@ -382,12 +439,12 @@ public sealed partial class MainForm : LocalizedForm
             // The user object carries the account's query and connection limits, and
             // GetUserPrivilegesAsync then fills in its privileges before the form loads.
             var user = new MySqlUser(ac.User, ac.Host)
-            { PasswordExpired = true, MaxQuestions = ac.MaxQuestions, MaxConnections = ac.MaxConnections };
+            { PasswordExpired = true, MaxQuestions = ac.MaxQueriesPerHour, MaxConnections = ac.MaxUserConnections };
             await _provider.GetUserPrivilegesAsync(user);
             using var form = new PrivilegesForm(user, true, active.Contains("ROLE_ADMIN"));
             await form.LoadAsync();
             if (form.ShowDialog(this) == DialogResult.OK)
-                Status("Zapisano uprawnienia serwerowe konta " + ac.FullName + ".");
+                Status("Zapisano uprawnienia serwerowe konta " + ac.Display + ".");
         });
         ToolStripButton btnRepair = new("Napraw tabele uprawnień...") { DisplayStyle = ToolStripItemDisplayStyle.Text };
         btnRepair.Click += async (_, _) => await RunUiActionAsync(RepairPrivilegeTablesAsync);
@@ -456,10 +513,10 @@ public sealed partial class MainForm : LocalizedForm
                     {
                         // Users show the full account name and both limits, formatted as plain
                         // numbers.
-                        var item = new ListViewItem(ac.FullName, IconUsers) { Tag = ac };
+                        var item = new ListViewItem(ac.Display, IconUsers) { Tag = ac };
                         item.SubItems.Add("użytkownik");
-                        item.SubItems.Add(ac.MaxQuestions.ToString());
-                        item.SubItems.Add(ac.MaxConnections.ToString());
+                        item.SubItems.Add(ac.MaxQueriesPerHour.ToString());
+                        item.SubItems.Add(ac.MaxUserConnections.ToString());
                         list.Items.Add(item);
                     }
                 }
@@ -608,7 +665,7 @@ public sealed partial class MainForm : LocalizedForm
             await cmd.ExecuteNonQueryAsync();
             // The statement is added to the SQL log only after it has run without error, and the
             // log box is then redrawn.
-            _sqlLog.Add((DateTime.Now, dlg.Sql));
+            _sqlLog.Insert(0, (DateTime.Now, dlg.Sql));
             RefreshLogBox();
             _lbl.Text = "Utworzono sekwencję w bazie " + schema + ".";
         }
@@ -707,15 +764,14 @@ public sealed partial class MainForm : LocalizedForm
             btnPrivs.Click += async (_, _) => await ManageSelectedUserPrivilegesAsync(grid);
             toolbar.Items.Add(btnPrivs);
             // Double-click builds a non-role account from the User and Host cells, with zero
-            // limits and a quoted full name. For example, user app on host % becomes 'app'@'%'. A
-            // missing host defaults to "%".
+            // limits. A missing host defaults to "%".
             grid.CellDoubleClick += async (_, e) =>
             {
                 if (e.RowIndex < 0) return;
                 string user = GridValue(grid, e.RowIndex, "Użytkownik") ?? "";
                 string host = GridValue(grid, e.RowIndex, "Host") ?? "%";
                 await RunUiActionAsync(() => EditUserAsync(
-                    new UserAccount(user, host, "'" + user + "'@'" + host + "'", false, 0, 0)));
+                    new UserAccount { User = user, Host = host }));
             };
         }
         // Only these kinds get a search box. The other kinds still call ApplyFilter, which clears
@@ -914,7 +970,7 @@ public sealed partial class MainForm : LocalizedForm
                 using var scope = await OpenScopeAsync();
                 using var cmd = new MySqlCommand("KILL " + processId, scope.Connection);
                 await cmd.ExecuteNonQueryAsync();
-                _sqlLog.Add((DateTime.Now, "KILL " + processId));
+                _sqlLog.Insert(0, (DateTime.Now, "KILL " + processId));
                 RefreshLogBox();
                 // After the kill is logged, the process list is reloaded so the ended connection
                 // disappears from it.

@@ -88,7 +88,7 @@ public sealed partial class MainForm : LocalizedForm
         // HashSet.Add returns false when the key is already present, so the DDL load starts once
         // per box. Without this, every re-render would overwrite the user's edits with the server
         // definition.
-        if (_ddlLoaded.Add(key)) _ = LoadIdeDdlAsync(box, info);
+        if (_ddlLoaded.Add(key)) _ = LoadCreateDefinitionAsync(info, box);
         return panel;
     }
 

@@ -78,7 +78,7 @@ public sealed partial class MainForm : LocalizedForm
             // content are rebuilt so the new structure gets loaded.
             InvalidateObjectCaches(info.Schema + "." + info.Name);
             await PopulateTreeAsync();
-            if (_mode is ViewMode.Structure or ViewMode.SqlEditor) RenderContent();
+            if (_mode is ViewMode.ObjectIde or ViewMode.SqlEditor) RenderContent();
         }
     }
 
@@ -97,7 +97,7 @@ public sealed partial class MainForm : LocalizedForm
             // renamed table was cached.
             InvalidateObjectCaches(info.Schema + "." + info.Name);
             await PopulateTreeAsync();
-            if (_mode is ViewMode.Structure or ViewMode.SqlEditor) RenderContent();
+            if (_mode is ViewMode.ObjectIde or ViewMode.SqlEditor) RenderContent();
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -148,8 +148,8 @@ public sealed partial class MainForm : LocalizedForm
         if (dlg.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(dlg.DatabaseName)) return;
         try
         {
-            // A blank charset falls back to utf8mb4.
-            string charset = string.IsNullOrWhiteSpace(dlg.Charset) ? "utf8mb4" : dlg.Charset;
+            // A blank charset falls back to the default-charset setting.
+            string charset = string.IsNullOrWhiteSpace(dlg.Charset) ? _settings.DefaultCharset : dlg.Charset;
             // The charset is placed unquoted in the statement, so only letters, digits and
             // underscores are accepted; the database name instead goes through Sql.EscapeId.
             if (!Regex.IsMatch(charset, @"^[A-Za-z0-9_]+$")) { ShowError("Nieprawidłowa nazwa zestawu znaków."); return; }
@@ -226,7 +226,7 @@ public sealed partial class MainForm : LocalizedForm
             bool changed = await operation(scope.Provider, info);
             if (!changed) return;
             InvalidateObjectCaches(info.Schema + "." + info.Name);
-            if (_mode is ViewMode.Structure or ViewMode.SqlEditor) RenderContent();
+            if (_mode is ViewMode.ObjectIde or ViewMode.SqlEditor) RenderContent();
             _lbl.Text = $"Zmieniono strukturę {info.Schema}.{info.Name}.";
         }
         catch (Exception ex) { ShowError(ex.Message); }
@@ -257,7 +257,7 @@ public sealed partial class MainForm : LocalizedForm
             AddResultTab(keyword + " " + info.Name, data);
             // The log records the statement form, e.g. keyword "OPTIMIZE" on shop.orders is logged
             // as OPTIMIZE TABLE followed by the Sql.Qualified name.
-            _sqlLog.Add((DateTime.Now, keyword + " TABLE " + Sql.Qualified(info.Schema, info.Name)));
+            _sqlLog.Insert(0, (DateTime.Now, keyword + " TABLE " + Sql.Qualified(info.Schema, info.Name)));
             RefreshLogBox();
             _lbl.Text = $"{keyword} TABLE {info.Schema}.{info.Name} — gotowe.";
         }
@@ -371,7 +371,7 @@ public sealed partial class MainForm : LocalizedForm
                 // The status label is updated every 20 statements, e.g. at 20, 40 and 60.
                 if (done % 20 == 0) _lbl.Text = $"Skrypt: {done}/{statements.Count} — {Plural.Statements(done)} wykonanych...";
             }
-            _sqlLog.Add((DateTime.Now, $"-- skrypt z pliku: {ofd.FileName} ({Plural.Statements(done)})"));
+            _sqlLog.Insert(0, (DateTime.Now, $"-- skrypt z pliku: {ofd.FileName} ({Plural.Statements(done)})"));
             RefreshLogBox();
             await PopulateTreeAsync();
             _lbl.Text = $"Wykonano {Plural.Statements(done)} z pliku {Path.GetFileName(ofd.FileName)}.";
@@ -384,7 +384,7 @@ public sealed partial class MainForm : LocalizedForm
     // ====================================================================
     // Import CSV do tabeli
     // ====================================================================
-    private async Task ImportCsvAsync(NodeInfo? info = null)
+    private async Task ImportCsvAsync(NodeInfo? info = null, Func<Task>? reload = null)
     {
         if (_conn == null || _provider == null) return;
         // An explicit argument wins, then the tree selection, then the active object if it is a
@@ -459,6 +459,7 @@ public sealed partial class MainForm : LocalizedForm
             // An open, cached data view for the table is reloaded so the imported rows show up in
             // it.
             if (_dataCache.TryGetValue(info.Schema + "." + info.Name, out var view)) await view.LoadAsync();
+            if (reload != null) await reload();
         }
         catch (Exception ex) { ShowError("Błąd importu: " + ex.Message); }
     }

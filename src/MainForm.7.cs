@@ -124,7 +124,7 @@ public sealed partial class MainForm : LocalizedForm
         if (_logBox == null) return;
         // _sqlLog is newest-first, so the latest statement appears at the top.
         _logBox.Text = string.Join("\r\n",
-            _sqlLog.Select(e => $"[{e.Time:HH:mm:ss}] {e.Sql}"));
+            _sqlLog.Select(e => $"[{e.When:HH:mm:ss}] {e.Sql}"));
     }
 
     private async Task RunClick()
@@ -178,18 +178,19 @@ public sealed partial class MainForm : LocalizedForm
         // affected-row count is reported, which is read after the reader is closed.
         if (reader.FieldCount > 0)
         {
-            var dt = new DataTable(); dt.Load(reader);
+            var (dt, truncated) = await ResultTable.ReadAsync(reader, _settings.MaxResultRows, token);
             ClearQueryTabs();
             // The number is counted after query tabs are cleared, so it counts only the remaining
             // tabs. With just the log tab open, the title becomes "Wynik 2".
             AddResultTab($"{titlePrefix} {_resultsTabs.TabPages.Count + 1}", dt);
-            _lbl.Text = $"Zapytanie zwróciło {dt.Rows.Count} wierszy.";
+            _lbl.Text = $"Zapytanie zwróciło {dt.Rows.Count} wierszy." +
+                (truncated ? $" Wynik obcięto do limitu {_settings.MaxResultRows} wierszy." : "");
         }
         else
         {
-            await reader.CloseAsync();
+            reader.Close();
             ClearQueryTabs();
-            _lbl.Text = $"Wykonano. Dotkniętych rekordów: {cmd.RecordsAffected}.";
+            _lbl.Text = $"Wykonano. Dotkniętych rekordów: {reader.RecordsAffected}.";
         }
         // A statement is logged only when it succeeds. An exception above skips this, so failed or
         // cancelled runs stay out of the log.
@@ -197,7 +198,7 @@ public sealed partial class MainForm : LocalizedForm
         if (_logBox != null) RefreshLogBox();
         // The object tree is reloaded because the statement may have created, altered or dropped
         // objects.
-        if (ActiveDatabase != null) await LoadObjectTreeAsync(ActiveDatabase);
+        if (_activeSchema != null) await LoadObjectTreeAsync(_activeSchema);
     }
 
     private void ClearQueryTabs()
@@ -451,12 +452,13 @@ public sealed partial class MainForm : LocalizedForm
     /// Ties an open connection to its provider for one operation. Disposing the scope disposes only
     /// the connection, and the provider is left as is.
     /// </summary>
-    private sealed class DbScope : IDisposable
+    private sealed class DbScope : IDisposable, IAsyncDisposable
     {
         public MySqlConnection Connection { get; }
         public DatabaseProvider Provider { get; }
         public DbScope(MySqlConnection connection, DatabaseProvider provider) => (Connection, Provider) = (connection, provider);
         public void Dispose() => Connection.Dispose();
+        public async ValueTask DisposeAsync() => await Connection.DisposeAsync();
     }
 
 }

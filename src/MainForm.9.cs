@@ -30,13 +30,13 @@ namespace MySQLFront {
     /// Loads a node's children lazily. Loaded is set only after a successful fetch, so a failed
     /// load leaves it false and the next call tries again.
     /// </summary>
-    private async Task LoadObjectListAsync(NodeInfo info, TreeNode node) {
+    private async Task LoadNodeChildrenAsync(TreeNode node, NodeInfo info) {
       if (info.Loaded || _current is null) return;
       try {
         using var scope = await OpenScopeAsync();
         var prov = scope.Provider;
         switch (info.Kind) {
-          case NodeKind.Schema: {
+          case NodeKind.Db: {
             var tables = await prov.GetTablesAsync(info.Schema);
             var views = await prov.GetViewsAsync(info.Schema);
             // Existing children are cleared before the fetched tables and views are added, so the
@@ -76,9 +76,13 @@ namespace MySQLFront {
       } catch (Exception ex) { ShowError(ex.Message); }
     }
 
-    private async Task RunProcessListAsync() {
+    /// <summary>
+    /// Reloads the connection state's grid; its kind picks the statement.
+    /// </summary>
+    private sealed partial class UserThreadsState {
+    internal async Task RefreshAsync() {
       try {
-        using var scope = await OpenScopeAsync();
+        using var scope = await owner.OpenScopeAsync();
       // Chooses the statement from kind. Every kind not listed falls through to the user-account
       // query.
       var sql = kind switch {
@@ -102,7 +106,7 @@ namespace MySQLFront {
         AdjustColumns();
         // The label pairs the list type with the row count. For example, 12 rows under Processes
         // yield a count of 12.
-        _lbl.Text = kind switch {
+        owner._lbl.Text = kind switch {
           NodeKind.Processes    => $"Połączenia: {dt.Rows.Count}",
           NodeKind.Variables    => $"Zmienne serwera: {dt.Rows.Count}",
           NodeKind.ServerStatus => $"Wskaźniki serwera: {dt.Rows.Count}",
@@ -112,7 +116,30 @@ namespace MySQLFront {
           NodeKind.Engines      => $"Silniki składowania: {dt.Rows.Count}",
           _                     => $"Konta użytkowników: {dt.Rows.Count}",
         };
-      } catch (Exception ex) { ShowError(ex.Message); }
+      } catch (Exception ex) { owner.ShowError(ex.Message); }
+    }
+
+    private void AdjustColumns() => grid.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
+    }
+
+    /// <summary>
+    /// Reloads a database node that is already loaded, after SQL that may have changed its
+    /// objects.
+    /// </summary>
+    private async Task LoadObjectTreeAsync(string schema) {
+      if (FindDatabaseNode(schema) is { Tag: NodeInfo info } node && info.Loaded) {
+        info.Loaded = false;
+        await LoadNodeChildrenAsync(node, info);
+      }
+    }
+
+    /// <summary>
+    /// Records a finished object action as a line in the SQL log and in the status bar.
+    /// </summary>
+    private void MarkObjectAction(string text, string kind) {
+      _sqlLog.Insert(0, (DateTime.Now, $"-- {kind}: {text}"));
+      RefreshLogBox();
+      _lbl.Text = text;
     }
 
     private async Task LoadCreateDefinitionAsync(NodeInfo info, TextBox box) {

@@ -177,7 +177,7 @@ public sealed partial class MainForm : LocalizedForm
         _btnFkDel = MakeIconButton(Icons.ForeignKeyDelete(), "Usuń klucz obcy...", DropForeignKeyAsync);
         _btnProperties = MakeIconButton(Icons.Properties(), "Właściwości / projektuj tabelę (Alt+Enter)", PropertiesForSelectedAsync);
         var btnOpenFile = MakeIconButton(Icons.Open(), "Otwórz skrypt SQL (Ctrl+O)", OpenSqlFileAsync);
-        var btnSaveFile = MakeIconButton(Icons.Save(), "Zapisz skrypt SQL (Ctrl+S)", async () => await SaveSqlFileAsync(saveAs: false));
+        var btnSaveFile = MakeIconButton(Icons.Save(), "Zapisz skrypt SQL (Ctrl+S)", async () => await SaveSqlFileAsync(false));
 
         // Wykonaj ponownie (Redo) — symetria z Cofnij.
         var btnUndo = MakeIconButton(Icons.Undo(), "Cofnij (Ctrl+Z)", () => { Undo(); return Task.CompletedTask; });
@@ -190,7 +190,7 @@ public sealed partial class MainForm : LocalizedForm
 
         // Przyciski wykonania skryptu, zatwierdzania obiektu i nawigacji danych w toolbarze
         // (te same akcje co w menu — toolbar pozwala też pisać skrypt bez przełączania trybu).
-        _btnRunSelection = MakeIconButton(Icons.RunSelection(), "Uruchom zaznaczenie (Ctrl+F9)", () => RunAsync(keepQueries: false));
+        _btnRunSelection = MakeIconButton(Icons.RunSelection(), "Uruchom zaznaczenie (Ctrl+F9)", () => RunAsync(false));
         _btnRunSelection.Enabled = false;
         _btnPostObject = MakeIconButton(Icons.PostObject(), "Zatwierdź definicję obiektu (tryb Objekt IDE)", PostObjectAsync);
         _btnRecFirst = MakeIconButton(Icons.NavFirst(), "Pierwszy rekord", () => { ActiveDataView()?.MoveFirstPublic(); return Task.CompletedTask; });
@@ -295,10 +295,9 @@ public sealed partial class MainForm : LocalizedForm
         // przeskakiwany po innych kartach — tak jak w MySQL-Front.
         _sql.Dock = DockStyle.Fill;
         _sql.Font = new Font(_settings.EditorFontName, _settings.EditorFontSize);
-        // F9 starts the run with keepQueries: true and discards the task so the key handler
-        // returns immediately; the toolbar's run-selection button passes keepQueries: false
-        // instead.
-        _sql.KeyDown += (_, e) => { if (e.KeyCode == Keys.F9) { e.SuppressKeyPress = true; _ = RunAsync(keepQueries: true); } };
+        // F9 runs the selection or the whole text and discards the task so the key handler
+        // returns immediately; the toolbar's run-selection button needs a selection instead.
+        _sql.KeyDown += (_, e) => { if (e.KeyCode == Keys.F9) { e.SuppressKeyPress = true; _ = RunAsync(true); } };
         _sql.TextChanged += (_, _) => PushHistory();
 
         _resultsTabs.Dock = DockStyle.Fill;

@@ -14,4 +14,5 @@ internal sealed class NodeInfo
     public string Schema = "";
     public string Name = "";
     public bool Loaded;
+    public string FullName => Schema + "." + Name;
 }

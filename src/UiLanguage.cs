@@ -219,7 +219,7 @@ internal static class UiLanguage
             // Each pair replaces every occurrence in turn, so a later pair sees the output of
             // earlier ones.
             foreach (var pair in EnglishFragments)
-                fallback = fallback.Replace(pair.Key, pair.Value, StringComparison.Ordinal);
+                fallback = fallback.Replace(pair.Key, pair.Value);
             return fallback;
         }
         return polish;
@@ -253,7 +253,7 @@ internal static class UiLanguage
         // Polish, using the first Polish key listed for a shared value such as "rows", and text
         // with no English fragments comes back unchanged.
         string result = source;
-        foreach (var pair in EnglishFragments) result = result.Replace(pair.Value, pair.Key, StringComparison.Ordinal);
+        foreach (var pair in EnglishFragments) result = result.Replace(pair.Value, pair.Key);
         return result;
     }
 
