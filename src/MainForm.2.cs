@@ -24,6 +24,7 @@ public sealed partial class MainForm : LocalizedForm
         var file = new ToolStripMenuItem("&Plik");
         // Opens the sessions dialog. Settings > Sesje is wired to the same OpenSessionsAsync call.
         file.DropDownItems.Add(MenuItem("Otwórz &sesję...", Keys.F12, async (_, _) => await OpenSessionsAsync()));
+        file.DropDownItems.Add(MenuItem("&Nowe połączenie...", null, async (_, _) => await NewConnectionAsync()));
         // Kept in a field so its Enabled state can change after connecting. It is created
         // disabled, so disconnect is unavailable when the menu first appears.
         _miDisconnect = MenuItem("&Rozłącz", null, async (_, _) => await DisconnectClick());

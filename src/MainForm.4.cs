@@ -439,6 +439,16 @@ public sealed partial class MainForm : LocalizedForm
     }
 
     /// <summary>
+    /// Plik → Nowe połączenie: connects to the server typed in the dialog without saving a session.
+    /// </summary>
+    private async Task NewConnectionAsync()
+    {
+        if (_busy) return;
+        using var dlg = new ConnectForm(null, connectMode: true);
+        if (dlg.ShowDialog(this) == DialogResult.OK && dlg.Result is not null) await ConnectToAccountAsync(dlg.Result);
+    }
+
+    /// <summary>
     /// Tears down the old session completely before connecting. A failed connect therefore leaves
     /// the app disconnected, not still on the previous server.
     /// </summary>

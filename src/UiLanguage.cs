@@ -481,6 +481,7 @@ internal static class UiLanguage
         ["Nie"] = "No",
         ["&Plik"] = "&File",
         ["Otwórz &sesję..."] = "Open &session...",
+        ["&Nowe połączenie..."] = "&New connection...",
         ["&Rozłącz"] = "&Disconnect",
         ["&Otwórz..."] = "&Open...",
         ["&Zapisz"] = "&Save",

@@ -1,5 +1,7 @@
-using System.Runtime.ExceptionServices;
+using System.Reflection;
 using MySqlConnector;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MySQLFront.Tests;
 
@@ -50,47 +52,66 @@ internal static class TestDb
     }
 }
 
-/// <summary>Runs window code on an STA thread with a message loop and answers its modal dialogs.</summary>
+/// <summary>
+/// Runs window code on one STA thread with a message loop that serves the whole test run (Mono's
+/// WinForms serves one UI thread), and answers the modal dialogs that the code opens.
+/// </summary>
 internal static class Ui
 {
-    public static void Run(Func<Task> body, params Func<Form, bool>[] answers)
+    static Queue<Func<Form, bool>> _answers = new();
+    static HashSet<Form> _seen = new();
+
+    static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
-        Exception? error = null;
+        SynchronizationContext? context = null;
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var queue = new Queue<Func<Form, bool>>(answers);
-            var seen = new HashSet<Form>();
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
             var timer = new System.Windows.Forms.Timer { Interval = 150 };
-            timer.Tick += (_, _) =>
-            {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    if (!form.Modal || !form.Visible || !seen.Add(form)) continue;
-                    if (!(queue.Count > 0 && queue.Dequeue()(form)))
-                        form.DialogResult = Buttons(form).Any(b => b.DialogResult == DialogResult.No) ? DialogResult.No : DialogResult.Cancel;
-                }
-            };
+            timer.Tick += (_, _) => Answer();
             timer.Start();
-            async void Start()
-            {
-                try { await body(); }
-                catch (Exception e) { error = e; }
-                finally
-                {
-                    timer.Stop();
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-                    Application.ExitThread();
-                }
-            }
-            var ctx = SynchronizationContext.Current!;
-            ctx.Post(_ => Start(), null);
+            ready.Set();
             Application.Run();
-        });
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("The window code did not finish.");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        ready.Wait();
+        return context!;
+    });
+
+    static void Answer()
+    {
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            if (!form.Modal || !form.Visible || !_seen.Add(form)) continue;
+            if (!(_answers.Count > 0 && _answers.Dequeue()(form)))
+                form.DialogResult = Buttons(form).Any(b => b.DialogResult == DialogResult.No) ? DialogResult.No : DialogResult.Cancel;
+        }
+    }
+
+    /// <summary>Every modal form that opens is handed in order to the next answer; it returns true when it handled it.</summary>
+    public static void Run(Func<Task> body, params Func<Form, bool>[] answers)
+    {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Loop.Value.Post(async _ =>
+        {
+            _answers = new Queue<Func<Form, bool>>(answers);
+            _seen = new HashSet<Form>();
+            try { await body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+            finally
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+            }
+        }, null);
+        if (Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(2))).Result != done.Task)
+        {
+            Loop.Value.Post(_ => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }, null);
+            throw new TimeoutException("The window code did not finish.");
+        }
+        done.Task.GetAwaiter().GetResult();
     }
 
     static IEnumerable<Button> Buttons(Control root) => All<Button>(root);
@@ -112,7 +133,10 @@ internal static class Ui
         return true;
     }
 
-    public static string Texts(Control root) => string.Join("\n", new[] { root.Text }.Concat(All<Control>(root).Select(c => c.Text)));
+    /// <summary>All texts of a window, the message of a (Mono) message box included.</summary>
+    public static string Texts(Control root) => string.Join("\n", new[] { root.Text,
+        root.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(root) as string }
+        .Concat(All<Control>(root).Select(c => c.Text)));
 
     public static async Task Until(Func<bool> condition, int seconds = 30)
     {
