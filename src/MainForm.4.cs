@@ -406,6 +406,8 @@ public sealed partial class MainForm : LocalizedForm
         try
         {
             await conn.OpenAsync();
+            // The database made active in the tree (double-click, "Aktywuj bazę") is the default here too.
+            if (!string.IsNullOrEmpty(_conn?.Database)) await conn.ChangeDatabaseAsync(_conn!.Database);
             var provider = _provider is not null
                 ? _provider.WithConnection(conn)
                 : await DatabaseProvider.DetectAsync(conn);

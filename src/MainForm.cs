@@ -128,6 +128,7 @@ public sealed partial class MainForm : LocalizedForm
         // from _settings.
         _accounts = SessionStore.Load();
         _settings = AppSettings.Load();
+        UiLanguage.SetLanguage(_settings.LanguageCode);
 
         Text = "MySQLFront — klient MySQL / MariaDB";
         Icon = Icons.AppIcon();

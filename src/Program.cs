@@ -1,6 +1,6 @@
 /*
- * Start of the program: registers the ed25519 and parsec sign-in plugins, puts the saved
- * interface language in force and runs the main window.
+ * Start of the program: registers the ed25519 and parsec sign-in plugins and runs the main window,
+ * which puts the saved interface language in force.
  */
 namespace MySQLFront;
 
@@ -12,7 +12,6 @@ internal static class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         AuthenticationPlugins.Install();
-        UiLanguage.SetLanguage(AppSettings.Load().LanguageCode);
         Application.Run(new MainForm());
     }
 }

@@ -344,6 +344,9 @@ internal static class UiLanguage
             }
             // Tooltips are translated on each pass but not hooked.
             item.ToolTipText = T(item.ToolTipText);
+            // Mono sizes a hosted text box by its text, so an empty one would get no width.
+            if (item is ToolStripControlHost { Control: TextBox box } && box.MinimumSize.Width == 0 && Type.GetType("Mono.Runtime") != null)
+                box.MinimumSize = new Size(150, 0);
             // Nested submenus are reached by recursing into DropDownItems.
             if (item is ToolStripMenuItem menu) ApplyItems(menu.DropDownItems);
             // The placeholder lives on the inner TextBox hosted by the tool strip item.

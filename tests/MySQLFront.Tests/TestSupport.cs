@@ -162,5 +162,5 @@ internal static class Ui
     }
 
     /// <summary>The text of the form's status bar.</summary>
-    public static string Status(Form form) => All<StatusStrip>(form).First().Items[0].Text;
+    public static string Status(Form form) => form.Controls.OfType<StatusStrip>().First().Items[0].Text;
 }
