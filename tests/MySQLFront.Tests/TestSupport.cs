@@ -44,10 +44,18 @@ internal static class TestDb
         return cmd.ExecuteScalar();
     }
 
+    static readonly List<string> Created = new();
+
+    /// <summary>A new empty database, dropped when the test run ends.</summary>
     public static string NewSchema()
     {
         string name = "mf_test_" + Guid.NewGuid().ToString("N").Substring(0, 8);
         Exec("CREATE DATABASE " + name);
+        lock (Created)
+        {
+            if (Created.Count == 0) AppDomain.CurrentDomain.ProcessExit += (_, _) => Created.ForEach(n => Exec("DROP DATABASE IF EXISTS " + n));
+            Created.Add(name);
+        }
         return name;
     }
 }
