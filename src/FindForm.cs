@@ -39,8 +39,8 @@ public sealed class FindForm : LocalizedForm
         ShowInTaskbar = false;
         ShowIcon = false;
         StartPosition = FormStartPosition.CenterParent;
-        // The replace variant is 40 pixels taller to fit the extra row.
-        ClientSize = new Size(430, showReplace ? 190 : 150);
+        // The replace variant is 40 pixels taller to fit the extra row and wider for its two buttons.
+        ClientSize = new Size(showReplace ? 560 : 430, showReplace ? 190 : 150);
 
         var label = new Label
         {
@@ -218,10 +218,9 @@ public sealed class FindForm : LocalizedForm
         if (text.Length == 0) return;
 
         var before = _editor.SelectionStart;
-        // Clamping is needed because the caret can equal text.Length, which LastIndexOf rejects as
-        // a start index. A match must end at or before that index. For example, in abcabc with the
-        // caret at 3, the match at 0 is found.
-        var index = text.LastIndexOf(term, Math.Clamp(before, 0, text.Length - 1), Comparison);
+        // A match must end before the caret (or the current match's start). For example, in
+        // abcabc with the caret at 3, the match at 0 is found.
+        var index = before == 0 ? -1 : text.LastIndexOf(term, before - 1, Comparison);
         if (index < 0)
         {
             // Wrap to the end: with the caret at 0, the first pass fails and this pass finds the
