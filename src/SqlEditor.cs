@@ -1,6 +1,6 @@
 /*
  * The SQL editor: a multi-line text box without wrapping, with both scroll bars, Tab typed into
- * the text and no length limit.
+ * the text and no length limit; not auto-sized, so a new font does not shrink it to one line.
  */
 namespace MySQLFront;
 
@@ -14,5 +14,6 @@ public sealed class SqlEditor : TextBox
         ScrollBars = ScrollBars.Both;
         HideSelection = false;
         MaxLength = int.MaxValue;
+        AutoSize = false;
     }
 }
