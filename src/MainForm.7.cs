@@ -210,7 +210,7 @@ public sealed partial class MainForm : LocalizedForm
 
     private void AddResultTab(string title, DataTable dt)
     {
-        var grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToOrderColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, BackgroundColor = SystemColors.Window, DataSource = dt };
+        var grid = new DataGridView { Tag = "dane", Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToOrderColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, BackgroundColor = SystemColors.Window, DataSource = dt };
         // The context menu gets the DataTable itself rather than the grid.
         GridContextMenu.Attach(grid, () => dt);
         var page = new TabPage(title) { Tag = "query" };

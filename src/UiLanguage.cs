@@ -302,8 +302,10 @@ internal static class UiLanguage
         // DataBindingComplete hook below.
         if (control is DataGridView grid)
         {
-            foreach (DataGridViewColumn column in grid.Columns)
-                column.HeaderText = T(column.HeaderText);
+            // Grids tagged "dane" show column names from the server, which are data, not labels.
+            if (!Equals(grid.Tag, "dane"))
+                foreach (DataGridViewColumn column in grid.Columns)
+                    column.HeaderText = T(column.HeaderText);
             // A ContextMenuStrip is a ToolStrip, so ApplyControl reaches its items through the
             // ToolStrip branch further down.
             if (grid.ContextMenuStrip is not null) ApplyControl(grid.ContextMenuStrip);
