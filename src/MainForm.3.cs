@@ -401,9 +401,9 @@ public sealed partial class MainForm : LocalizedForm
         list.Columns.Add("Limit zapytań/h", 110);
         list.Columns.Add("Jednoczesnych połączeń", 150);
         // Holds the accounts in the same order as the list items, so a selected index can be used
-        // directly as an index into this list. LoadAsync reassigns the variable, and the captured
-        // lambdas read the current list.
+        // directly as an index into this list. LoadAsync and the panel state refill this one list.
         var accounts = new List<UserAccount>();
+        _usersPanel = new UsersPanelState { owner = this, list = list, header = header, accounts = accounts };
 
         var toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
         ToolStripButton btnAdd = new("Dodaj użytkownika...") { DisplayStyle = ToolStripItemDisplayStyle.Text };
@@ -495,7 +495,8 @@ public sealed partial class MainForm : LocalizedForm
                 var data = await scope.Provider.GetUserAccountsAsync();
                 // The list is rebuilt from scratch with one item per account, in order, which
                 // keeps the index mapping to accounts valid.
-                accounts = data.Users;
+                accounts.Clear();
+                accounts.AddRange(data.Users);
                 list.Items.Clear();
                 foreach (var ac in accounts)
                 {

@@ -37,37 +37,37 @@ sealed partial class MainForm
         {
             try
             {
-                await using DbScope scope = await owner._svc.OpenScopeAsync();
-                accounts = await scope.Provider.GetUserAccountsAsync();
+                await using DbScope scope = await owner.OpenScopeAsync();
+                accounts = await scope.Provider.GetAccountsAsync();
                 // Clearing first keeps a reload from appending duplicate rows.
                 list.Items.Clear();
                 foreach (var a in accounts)
                 {
-                    var item = new ListViewItem(a.DisplayName) { Tag = a };
+                    var item = new ListViewItem(a.Display) { Tag = a };
                     item.SubItems.Add(a.PasswordNeverExpires ? "Tak" : "Nie");
                     // Blank when the password never expires; otherwise the expiry date, or "Nigdy"
                     // when no date is set.
                     item.SubItems.Add(a.PasswordNeverExpires ? ""
                         : a.CredentialsExpire is { } d ? d.ToString("dd.MM.yyyy HH:mm") : "Nigdy");
-                    item.SubItems.Add(a.MaxConnections.ToString());
-                    item.SubItems.Add(a.MaxUpdates.ToString());
-                    item.SubItems.Add(a.MaxQueries.ToString());
+                    item.SubItems.Add(a.MaxUserConnections.ToString());
+                    item.SubItems.Add(a.MaxUpdatesPerHour.ToString());
+                    item.SubItems.Add(a.MaxQueriesPerHour.ToString());
                     list.Items.Add(item);
                 }
-                header.Text = $"Użytkownicy ({accounts.Count}, MySQL {scope.Provider.Flavor})";
+                header.Text = $"Użytkownicy ({accounts.Count}, {scope.Provider.EngineLabel})";
             }
-            catch (Exception ex) { owner._svc.ShowError(ex.Message); }
+            catch (Exception ex) { owner.ShowError(ex.Message); }
         }
 
         /// <summary>Tworzy nowe konto (gdy <paramref name="account"/> jest null) lub zmienia ustawienia istniejącego.</summary>
         internal async Task EditAccountAsync(UserAccount? account)
         {
-            var dlg = new EditUserDialog(owner._svc, account);
+            var dlg = new EditUserDialog(owner, account);
             // On cancel nothing is sent and no scope is opened.
             if (dlg.ShowDialog(owner) != DialogResult.OK) return;
             try
             {
-                await using DbScope scope = await owner._svc.OpenScopeAsync();
+                await using DbScope scope = await owner.OpenScopeAsync();
                 if (account is null)
                     await scope.Provider.CreateUserAsync(dlg.User, dlg.Password);
                 else
@@ -77,13 +77,13 @@ sealed partial class MainForm
                     // stay applied.
                     var errors = await scope.Provider.SetUserSettingsAsync(dlg.User, dlg.Password);
                     if (errors.Count > 0)
-                        owner._svc.ShowError("Część operacji nie powiodła się:\n" + string.Join("\n", errors));
+                        owner.ShowError("Część operacji nie powiodła się:\n" + string.Join("\n", errors));
                 }
                 // Reloads inside the same try. LoadAccountsAsync opens a second scope while this
                 // one is still held.
                 await LoadAccountsAsync();
             }
-            catch (Exception ex) { owner._svc.ShowError(ex.Message); }
+            catch (Exception ex) { owner.ShowError(ex.Message); }
         }
 
         // Usuń
@@ -91,15 +91,15 @@ sealed partial class MainForm
         {
             // Without a selection nothing happens and no prompt appears.
             if (SelectedAccount is not { } account) return;
-            if (!owner._svc.Confirm($"Czy na pewno chcesz usunąć konto mysql.user {account.DisplayName}?"))
+            if (!owner.Confirm($"Czy na pewno chcesz usunąć konto mysql.user {account.Display}?"))
                 return;
             try
             {
-                await using DbScope scope = await owner._svc.OpenScopeAsync();
+                await using DbScope scope = await owner.OpenScopeAsync();
                 await scope.Provider.DropUserAsync(account);
                 await LoadAccountsAsync();
             }
-            catch (Exception ex) { owner._svc.ShowError(ex.Message); }
+            catch (Exception ex) { owner.ShowError(ex.Message); }
         }
 
         /// <summary>

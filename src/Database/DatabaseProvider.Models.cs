@@ -82,6 +82,10 @@ public sealed class UserAccount
 	public int MaxUpdatesPerHour;
 	public int MaxConnectionsPerHour;
 	public int MaxUserConnections;
+	/// <summary>PASSWORD EXPIRE NEVER ustawione na koncie.</summary>
+	public bool PasswordNeverExpires;
+	/// <summary>Kiedy hasło wygasa (lub wygasło); null, gdy nie ma terminu.</summary>
+	public DateTime? CredentialsExpire;
 	/// <summary>
 	/// Roles are shown by name alone, and accounts as user@host.
 	/// </summary>
