@@ -129,6 +129,19 @@ public class TreeAndPanelsTests
     }
 
     [Fact]
+    public void TranslationMapsPrefixesAndFragmentsButNotPartsOfPolishWords()
+    {
+        Assert.Equal("Zapisano uprawnienia serwerowe konta x.", UiLanguage.T("Zapisano uprawnienia serwerowe konta x."));
+        UiLanguage.SetLanguage("en");
+        try
+        {
+            Assert.Equal("Connected: srv1", UiLanguage.T("Połączono: srv1"));
+            Assert.Equal("Executed 3 statements", UiLanguage.T("Wykonano 3 poleceń"));
+        }
+        finally { UiLanguage.SetLanguage("pl"); }
+    }
+
+    [Fact]
     public void SavedLanguageIsInForceAtStart()
     {
         var settings = AppSettings.Load();
