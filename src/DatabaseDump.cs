@@ -216,10 +216,10 @@ public static class DatabaseDump
         // A missing row leaves an SQL comment in place of the definition, and the dump goes on.
         if (!await r.ReadAsync()) return "-- brak definicji " + kind + " " + name;
         // SHOW CREATE ma kilka kolumn (nazwa + definicja, dla widoków także character_set_client/collation_connection).
-        // Definicja jest zawsze najdłuższym tekstem w wierszu, więc bierzemy najdłuższą wartość zamiast zgadywać indeksy.
+        // Poza sql_mode (dłuższym niż krótka procedura) definicja jest najdłuższym tekstem w wierszu.
         string best = "";
         for (int i = 0; i < r.FieldCount; i++)
-            if (!r.IsDBNull(i))
+            if (!r.IsDBNull(i) && r.GetName(i) != "sql_mode")
             {
                 string text = Convert.ToString(r.GetValue(i)) ?? "";
                 // Only a strictly longer text wins, so on equal lengths the earlier column is
@@ -232,13 +232,13 @@ public static class DatabaseDump
     /// <summary>
     /// Numbers and dates use the invariant culture, so a comma decimal separator in the UI culture
     /// never reaches the script and 1.5 stays 1.5. Binary data becomes a hex literal, so bytes 0A
-    /// FF turn into 0x0AFF. DateTime keeps six fractional digits, and bool becomes 1 or 0.
+    /// FF turn into X'0AFF'. DateTime keeps six fractional digits, and bool becomes 1 or 0.
     /// </summary>
     private static string Literal(object? value) => value switch
     {
         null or DBNull => "NULL",
         bool b => b ? "1" : "0",
-        byte[] bytes => "0x" + Convert.ToHexString(bytes),
+        byte[] bytes => "X'" + Convert.ToHexString(bytes) + "'",
         DateTime d => Sql.EscapeLiteral(d.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture)),
         TimeSpan d => Sql.EscapeLiteral(Sql.FormatTimeSpan(d)),
         byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "0",

@@ -188,8 +188,8 @@ public static class ExportHelper
             case TimeSpan timeSpan:
                 return Sql.EscapeLiteral(Sql.FormatTimeSpan(timeSpan));
             case byte[] bytes:
-                // Binary data becomes a hex literal, for example bytes 0x0A and 0xFF give 0x0AFF.
-                return "0x" + Convert.ToHexString(bytes);
+                // Binary data becomes a hex literal, for example bytes 0x0A and 0xFF give X'0AFF'.
+                return "X'" + Convert.ToHexString(bytes) + "'";
             default:
                 // Any other type goes through Convert.ToString with the current culture, and the
                 // result is wrapped by Sql.Utf8DataLiteral.

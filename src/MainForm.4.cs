@@ -337,10 +337,13 @@ public sealed partial class MainForm : LocalizedForm
 
     private void EditOnActive(Action<TextBoxBase> action)
     {
-        var target = ActiveControl as TextBoxBase ?? _sql;
-        if (target != _sql) _sql.Focus();
-        action(_sql);
-        _sql.Focus();
+        // ActiveControl of the form is the outermost container (a SplitContainer), so the focused
+        // box is found through the nested containers.
+        Control? active = ActiveControl;
+        while (active is ContainerControl { ActiveControl: { } inner }) active = inner;
+        var target = active as TextBoxBase ?? _sql;
+        action(target);
+        target.Focus();
     }
 
     private void ShowAbout()

@@ -43,12 +43,13 @@ public sealed partial class MainForm : LocalizedForm
         // An empty result returns a placeholder text instead of throwing.
         if (!await r.ReadAsync()) return "(brak definicji)";
         // The column layout of SHOW CREATE output differs by object kind, so the longest non-null
-        // value in the row is taken as the definition. For example, SHOW CREATE TABLE returns the
-        // table name and the CREATE statement, and the statement is the longer of the two.
+        // value in the row other than sql_mode (longer than a short routine) is taken as the
+        // definition. For example, SHOW CREATE TABLE returns the table name and the CREATE
+        // statement, and the statement is the longer of the two.
         string best = "";
         for (int i = 0; i < r.FieldCount; i++)
         {
-            if (r.IsDBNull(i)) continue;
+            if (r.IsDBNull(i) || r.GetName(i) == "sql_mode") continue;
             string? v = Convert.ToString(r.GetValue(i));
             if ((v?.Length ?? 0) > best.Length) best = v ?? "";
         }
@@ -410,11 +411,12 @@ public sealed partial class MainForm : LocalizedForm
             var mapped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < headers.Count; i++)
             {
-                // Headers match table columns ignoring case; unknown headers are skipped and a
-                // repeated column keeps its first position. For headers "ID;Name;name;extra" on a
+                // Headers match table columns ignoring case; unknown headers and generated columns
+                // (the server computes those) are skipped and a repeated column keeps its first
+                // position. For headers "ID;Name;name;extra" on a
                 // table with id and name, id maps to index 0, name to index 1, and indexes 2 and 3
                 // are ignored.
-                if (columns.TryGetValue(headers[i], out var column) && mapped.Add(column.Name))
+                if (columns.TryGetValue(headers[i], out var column) && !column.IsGenerated && mapped.Add(column.Name))
                     mappedColumns.Add((column, i));
             }
             if (mappedColumns.Count == 0)

@@ -65,7 +65,7 @@ namespace MySQLFront
             var top = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
             top.Items.Add(new ToolStripLabel("Filtr (WHERE):"));
             _filter = new TextBox { BorderStyle = BorderStyle.FixedSingle };
-            _filter.Width = 260;
+            _filter.MinimumSize = new System.Drawing.Size(260, 0); // Mono sizes a hosted control by its text
             var filterHost = new ToolStripControlHost(_filter) { AutoSize = false, Size = new System.Drawing.Size(260, 23), Margin = new Padding(2, 2, 2, 2) };
             top.Items.Add(filterHost);
             var btnApply = new ToolStripButton("Zastosuj") { DisplayStyle = ToolStripItemDisplayStyle.Text };
@@ -240,6 +240,7 @@ namespace MySQLFront
                     _data = ResultTable.Read(reader);
 
                 _grid.DataSource = _data;
+                _grid.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells); // Mono sizes new columns before their rows
                 // mark generated columns as read-only
                 foreach (DataGridViewColumn col in _grid.Columns)
                 {
