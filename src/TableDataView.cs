@@ -120,6 +120,7 @@ namespace MySQLFront
 
             _grid = new DataGridView
             {
+                Tag = "dane",
                 Dock = DockStyle.Fill,
                 AllowUserToAddRows = false,
                 AllowUserToDeleteRows = false,
