@@ -11,8 +11,15 @@ public class DataAndFilesTests
     /// <summary>Answers Mono's file dialog (a Form) as a user does: the path typed into the file name box.</summary>
     static Func<Form, bool> FileAnswer(string path) => f =>
     {
-        Ui.All<ComboBox>(f).ElementAt(1).Text = path;
-        Ui.All<Button>(f).First(b => b.Text is "Open" or "Save").PerformClick();
+        // Mono fills the dialog's folder list and file name box after it shows; answer once that is done.
+        var wait = new System.Windows.Forms.Timer { Interval = 500 };
+        wait.Tick += (_, _) =>
+        {
+            wait.Dispose();
+            Ui.All<ComboBox>(f).ElementAt(1).Text = path;
+            Ui.All<Button>(f).First(b => b.Text is "Open" or "Save").PerformClick();
+        };
+        wait.Start();
         return true;
     };
 

@@ -67,7 +67,7 @@ internal static class TestDb
 internal static class Ui
 {
     static Queue<Func<Form, bool>> _answers = new();
-    static HashSet<Form> _seen = new();
+    static HashSet<Form> _seen = new(), _visible = new();
 
     static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
@@ -93,7 +93,9 @@ internal static class Ui
     {
         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (!form.Modal || !form.Visible || !_seen.Add(form)) continue;
+            if (!form.Modal || !form.Visible) continue;
+            // A dialog is answered on the tick after it is first seen, once the work of its Shown event is done.
+            if (_visible.Add(form) || !_seen.Add(form)) continue;
             if (!(_answers.Count > 0 && _answers.Dequeue()(form)))
                 form.DialogResult = Buttons(form).Any(b => b.DialogResult == DialogResult.No) ? DialogResult.No : DialogResult.Cancel;
         }
@@ -107,6 +109,7 @@ internal static class Ui
         {
             _answers = new Queue<Func<Form, bool>>(answers);
             _seen = new HashSet<Form>();
+            _visible = new HashSet<Form>();
             try { await body(); done.SetResult(true); }
             catch (Exception e) { done.SetException(e); }
             finally
@@ -116,8 +119,16 @@ internal static class Ui
         }, null);
         if (Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(2))).Result != done.Task)
         {
-            Loop.Value.Post(_ => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }, null);
-            throw new TimeoutException("The window code did not finish.");
+            string open = "(the window thread does not answer)";
+            using var closed = new ManualResetEventSlim();
+            Loop.Value.Post(_ =>
+            {
+                open = string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ": " + Texts(f).Replace("\n", " ")));
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+                closed.Set();
+            }, null);
+            closed.Wait(TimeSpan.FromSeconds(10));
+            throw new TimeoutException("The window code did not finish. Open: " + open);
         }
         done.Task.GetAwaiter().GetResult();
     }
