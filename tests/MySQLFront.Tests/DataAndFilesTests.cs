@@ -120,7 +120,11 @@ public class DataAndFilesTests
         {
             var form = await MainWindowTests.ConnectedAsync();
             var sql = Ui.All<SqlEditor>(form).Single();
-            async Task Saved(string name, string text) => await Ui.Until(() => { try { return File.ReadAllText(P(name)) == text; } catch (IOException) { return false; } });
+            async Task Saved(string name, string text)
+            {
+                await Ui.Until(() => { try { return File.ReadAllText(P(name)) == text; } catch (IOException) { return false; } });
+                await Task.Delay(500); // the window notes the file's path once the write has returned
+            }
             sql.Text = "SELECT 1;";
             Ui.Menu(form, "&Plik", "&Zapisz");
             await Saved("a.sql", "SELECT 1;");

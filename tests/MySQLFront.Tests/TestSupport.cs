@@ -68,6 +68,7 @@ internal static class Ui
 {
     static Queue<Func<Form, bool>> _answers = new();
     static HashSet<Form> _seen = new(), _visible = new();
+    static string? _stuck;
 
     static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
@@ -104,6 +105,7 @@ internal static class Ui
     /// <summary>Every modal form that opens is handed in order to the next answer; it returns true when it handled it.</summary>
     public static void Run(Func<Task> body, params Func<Form, bool>[] answers)
     {
+        if (_stuck != null) throw new TimeoutException(_stuck);
         var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Loop.Value.Post(async _ =>
         {
@@ -127,7 +129,7 @@ internal static class Ui
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
                 closed.Set();
             }, null);
-            closed.Wait(TimeSpan.FromSeconds(10));
+            if (!closed.Wait(TimeSpan.FromSeconds(10))) _stuck = "An earlier test left the window thread stuck.";
             throw new TimeoutException("The window code did not finish. Open: " + open);
         }
         done.Task.GetAwaiter().GetResult();
