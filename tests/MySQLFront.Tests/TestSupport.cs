@@ -73,15 +73,15 @@ internal static class Ui
     static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
         SynchronizationContext? context = null;
-        using var ready = new ManualResetEventSlim();
+        var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
             context = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(context);
             var timer = new System.Windows.Forms.Timer { Interval = 150 };
-            timer.Tick += (_, _) => Answer();
+            // The first tick shows that the message loop runs; work posted before that can be lost in Mono.
+            timer.Tick += (_, _) => { ready.Set(); Answer(); };
             timer.Start();
-            ready.Set();
             Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
