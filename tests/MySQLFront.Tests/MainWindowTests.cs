@@ -128,8 +128,7 @@ public class MainWindowTests
             Assert.Empty(tree.Nodes);
 
             Ui.Menu(form, "&Plik", "&Nowe połączenie...");
-            await Ui.Until(() => error != null);
-            Assert.Equal("Brak połączenia.", Ui.Status(form));
+            await Ui.Until(() => error != null && Ui.Status(form) == "Brak połączenia.");
             Assert.Empty(tree.Nodes);
         },
         f => Ui.Press(f, DialogResult.OK),
