@@ -86,7 +86,7 @@ internal static class Ui
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        ready.Wait();
+        if (!ready.Wait(TimeSpan.FromSeconds(30))) _stuck = "The window thread's message loop did not start.";
         return context!;
     });
 
@@ -105,9 +105,10 @@ internal static class Ui
     /// <summary>Every modal form that opens is handed in order to the next answer; it returns true when it handled it.</summary>
     public static void Run(Func<Task> body, params Func<Form, bool>[] answers)
     {
+        var loop = Loop.Value;
         if (_stuck != null) throw new TimeoutException(_stuck);
         var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Loop.Value.Post(async _ =>
+        loop.Post(async _ =>
         {
             _answers = new Queue<Func<Form, bool>>(answers);
             _seen = new HashSet<Form>();
