@@ -7,7 +7,19 @@ namespace MySQLFront;
 internal static class Icons
 {
     private static Image Blank() => new Bitmap(16, 16);
-    public static Icon AppIcon() => Icon.FromHandle(new Bitmap(32, 32).GetHicon());
+    /// <summary>A blank 16x16 icon read from .ico bytes: header, one entry, a 32-bit bitmap.</summary>
+    public static Icon AppIcon()
+    {
+        var ico = new MemoryStream();
+        var w = new BinaryWriter(ico);
+        w.Write((short)0); w.Write((short)1); w.Write((short)1);
+        w.Write((byte)16); w.Write((byte)16); w.Write((short)0); w.Write((short)1); w.Write((short)32);
+        w.Write(40 + 16 * 16 * 4 + 16 * 4); w.Write(22);
+        w.Write(40); w.Write(16); w.Write(32); w.Write((short)1); w.Write((short)32); w.Write(new byte[24]);
+        w.Write(new byte[16 * 16 * 4 + 16 * 4]);
+        ico.Position = 0;
+        return new Icon(ico);
+    }
     public static Image Cancel() => Blank();
     public static Image Clear() => Blank();
     public static Image Connect() => Blank();

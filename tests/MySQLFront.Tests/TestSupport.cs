@@ -72,22 +72,28 @@ internal static class Ui
 
     static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
-        SynchronizationContext? context = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        // Under the test host Mono's message loop now and then does not start on a new thread;
+        // such a thread is left behind and another one started.
+        for (int attempt = 0; attempt < 4; attempt++)
         {
-            context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
-            var timer = new System.Windows.Forms.Timer { Interval = 150 };
-            // The first tick shows that the message loop runs; work posted before that can be lost in Mono.
-            timer.Tick += (_, _) => { ready.Set(); Answer(); };
-            timer.Start();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!ready.Wait(TimeSpan.FromSeconds(30))) _stuck = "The window thread's message loop did not start.";
-        return context!;
+            SynchronizationContext? context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                var timer = new System.Windows.Forms.Timer { Interval = 150 };
+                // The first tick shows that the message loop runs; work posted before that can be lost.
+                timer.Tick += (_, _) => { ready.Set(); Answer(); };
+                timer.Start();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (ready.Wait(TimeSpan.FromSeconds(8))) return context!;
+        }
+        _stuck = "The window thread's message loop did not start.";
+        return null!;
     });
 
     static void Answer()
