@@ -69,7 +69,9 @@ public sealed partial class MainForm : LocalizedForm
     private void RenderContent()
     {
         // Only one panel is hosted at a time. The editor panel and the cached data views are
-        // re-added later, so this clears the host rather than keeping old panels hidden.
+        // re-added later, so this clears the host rather than keeping old panels hidden. A focused
+        // control in it hands the focus to the tree first: Mono would send the keys on to it.
+        if (_contentHost.ContainsFocus) _contentHost.Focus();
         _contentHost.Controls.Clear();
         // In Objects mode, server-level tree nodes map to their own panels, and any other node (or
         // none) falls back to the schema's object list.

@@ -303,6 +303,8 @@ public sealed partial class MainForm : LocalizedForm
 
         _resultsTabs.Dock = DockStyle.Fill;
         _resultsTabs.MouseUp += ResultsTabsMouseUp;
+        // A closed tab that held the focus hands it to the editor: Mono's TabControl fails otherwise.
+        _resultsTabs.ControlRemoved += (_, e) => { if (e.Control.ContainsFocus) _sql.Focus(); };
         // Horizontal orientation stacks the panels vertically: Panel1 (editor) on top, Panel2
         // (results tabs) below.
         var sqlEditorPanel = new SplitContainer

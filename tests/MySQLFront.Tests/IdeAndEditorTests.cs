@@ -102,6 +102,8 @@ public class IdeAndEditorTests
                 var log = Ui.All<TextBox>(form).Single(b => b.ReadOnly && b.Multiline).Lines;
                 Assert.Matches($@"^\[\d\d:\d\d:\d\d\] SELECT seq FROM {s}", log[0]);
                 Assert.EndsWith($"UPDATE {s}.t SET n = n + 1", log[1]);
+                // The tab that holds the focus closes too.
+                Ui.All<TextBox>(form).Single(b => b.ReadOnly && b.Multiline).Focus();
                 Ui.Menu(form, "&Plik", "&Zamknij");
                 Ui.Menu(form, "&Plik", "&Zamknij");
                 Assert.Empty(Ui.All<TabControl>(form).Single().TabPages);

@@ -35,8 +35,11 @@ public class MainWindowTests
             Assert.Single(Ui.All<TreeView>(form));
             Assert.Single(Ui.All<SqlEditor>(form));
 
+            // The keys (the menu shortcuts) go on reaching the window when the focused editor is taken away.
+            Ui.All<SqlEditor>(form).Single().Focus();
             Ui.Menu(form, "&Widok", "&Obiekty");
             Assert.Empty(Ui.All<SqlEditor>(form));
+            Assert.True(form.ContainsFocus);
             Assert.Contains(Ui.All<Label>(form), l => l.Text.StartsWith("Wybierz bazę danych"));
             Ui.Menu(form, "&Widok", "&Dane");
             Assert.Contains(Ui.All<Label>(form), l => l.Text.StartsWith("Wybierz tabelę lub widok"));
