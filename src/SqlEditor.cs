@@ -1,6 +1,7 @@
 /*
  * The SQL editor: a multi-line text box without wrapping, with both scroll bars, Tab typed into
- * the text and no length limit; not auto-sized, so a new font does not shrink it to one line.
+ * the text and no length limit. A new font lays its parent out again: Mono shrinks the box to
+ * one line of that font otherwise.
  */
 namespace MySQLFront;
 
@@ -14,6 +15,11 @@ public sealed class SqlEditor : TextBox
         ScrollBars = ScrollBars.Both;
         HideSelection = false;
         MaxLength = int.MaxValue;
-        AutoSize = false;
+    }
+
+    protected override void OnFontChanged(EventArgs e)
+    {
+        base.OnFontChanged(e);
+        Parent?.PerformLayout();
     }
 }

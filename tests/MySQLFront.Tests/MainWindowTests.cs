@@ -51,6 +51,9 @@ public class MainWindowTests
             Assert.True(split.Panel1Collapsed);
             Ui.Menu(form, "&Widok", "&Panel boczny", "Drzewo obiektów");
             Assert.False(split.Panel1Collapsed);
+            // Saved settings give the editor a new font, not a new size.
+            Ui.Menu(form, "&Ustawienia", "Ustawienia programu...");
+            Assert.True(Ui.All<SqlEditor>(form).Single().Height > 100);
 
             Ui.Menu(form, "&Pomoc", "&Indeks...");
             Ui.Menu(form, "&Pomoc", "&Informacje...");
@@ -64,6 +67,7 @@ public class MainWindowTests
             sessions!.BeginInvoke(new Action(() => sessions.DialogResult = DialogResult.Cancel));
             return Ui.Press(f, DialogResult.Cancel);
         },
+        f => Ui.Press(f, DialogResult.OK),
         f => { messages.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); },
         f => { messages.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); });
     }
