@@ -656,6 +656,8 @@ public sealed partial class MainForm : LocalizedForm
         try
         {
             _tree.Nodes.Clear();
+            // Mono keeps a removed node selected.
+            _tree.SelectedNode = null;
             string server = _current is null ? "?" : $"{_current.Host}:{_current.Port}";
             // The root's Tag is null, so SelectedNodeInfo returns null for it and node-dependent
             // actions stay disabled.

@@ -148,11 +148,20 @@ public class DataAndFilesTests
             tree.SelectedNode = Child(tree.Nodes[0], s);
             Ui.Menu(form, "&Plik", "&Import", "Wykonaj skrypt SQL z pliku...");
             await Ui.Until(() => texts.Count == 2);
+            Assert.Equal(6m, TestDb.Scalar($"SELECT SUM(id) FROM {s}.t"));
+
+            // A dropped database is no longer the one a script runs in.
+            tree.SelectedNode = Child(tree.Nodes[0], s);
+            Ui.Menu(form, "&Baza danych", "&Usuń");
+            await Ui.Until(() => Child(tree.Nodes[0], s) == null);
+            Ui.Menu(form, "&Plik", "&Import", "Wykonaj skrypt SQL z pliku...");
+            await Ui.Until(() => texts.Count == 3);
         }, OpenSession, FileAnswer(P("a.sql")), FileAnswer(P("b.sql")), FileAnswer(P("c.sql")), FileAnswer(P("w.txt")),
-           FileAnswer(P("run.sql")), Yes, Capture(texts), FileAnswer(P("bad.sql")), Yes, Capture(texts));
+           FileAnswer(P("run.sql")), Yes, Capture(texts), FileAnswer(P("bad.sql")), Yes, Capture(texts),
+           Yes, FileAnswer(P("run.sql")), Capture(texts));
         Assert.Contains("Wykonano 3 polecenia.", texts[0]);
         Assert.Contains("Błąd w poleceniu nr 2:", texts[1]);
-        Assert.Equal(6m, TestDb.Scalar($"SELECT SUM(id) FROM {s}.t"));
+        Assert.DoesNotContain("W bazie", texts[2]);
     }
 
     [Fact]
