@@ -128,8 +128,25 @@ namespace MySQLFront {
     /// </summary>
     private async Task LoadObjectTreeAsync(string schema) {
       if (FindDatabaseNode(schema) is { Tag: NodeInfo info } node && info.Loaded) {
-        info.Loaded = false;
-        await LoadNodeChildrenAsync(node, info);
+        // The view, the status and the active database stay as they are: a selected object of this
+        // database is found again by its path, as far as that still exists, with the selection
+        // handler detached while the tree moves the selection off the removed nodes.
+        var path = new List<string>();
+        var selected = _tree.SelectedNode;
+        for (; selected != null && selected != node; selected = selected.Parent) path.Insert(0, selected.Text);
+        _tree.AfterSelect -= Tree_AfterSelect;
+        try {
+          info.Loaded = false;
+          await LoadNodeChildrenAsync(node, info);
+          if (selected == node && path.Count > 0) {
+            foreach (var text in path) {
+              var child = node.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == text);
+              if (child == null) break;
+              node = child;
+            }
+            _tree.SelectedNode = node;
+          }
+        } finally { _tree.AfterSelect += Tree_AfterSelect; }
       }
     }
 

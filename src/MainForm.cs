@@ -244,7 +244,7 @@ public sealed partial class MainForm : LocalizedForm
         _tree.NodeMouseDoubleClick += TreeDoubleClick;
         _tree.NodeMouseClick += TreeNodeClick;
         // Selection changes, whether by mouse or keyboard, all go through OnTreeSelectionChanged.
-        _tree.AfterSelect += (_, _) => OnTreeSelectionChanged();
+        _tree.AfterSelect += Tree_AfterSelect;
         _tree.KeyDown += TreeKeyDown;
         var serverPanel = new GroupBox
         {

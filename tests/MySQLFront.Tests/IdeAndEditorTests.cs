@@ -81,9 +81,15 @@ public class IdeAndEditorTests
             {
                 var form = await MainWindowTests.ConnectedAsync();
                 var sql = Ui.All<SqlEditor>(form).Single();
+                var cancel = Item(form, i => i.ToolTipText == "Przerwij wykonywane zapytanie");
                 void Run(string item, string text) { if (text != "") sql.Text = text; Ui.Menu(form, "&Baza danych", item); }
+                // A run reloads the selected table's database in the tree and keeps the editor, its status and that selection.
+                var tree = Ui.All<TreeView>(form).Single();
+                tree.SelectedNode = (await ExpandedAsync(tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == s))).Nodes[0];
+                Ui.Menu(form, "&Widok", "&Edytor SQL");
                 Run("&Uruchom", $"UPDATE {s}.t SET n = n + 1");
-                await Ui.Until(() => Ui.Status(form) == "Wykonano. Dotkniętych rekordów: 3.");
+                await Ui.Until(() => Ui.Status(form) == "Wykonano. Dotkniętych rekordów: 3." && !cancel.Enabled);
+                Assert.Equal(("t", sql), (tree.SelectedNode.Text, Ui.All<SqlEditor>(form).SingleOrDefault()));
                 Run("Uruchom &wybrane", $"SELECT 1;\nSELECT seq FROM {s}.seq_1_to_150");
                 await Ui.Until(() => ask != null);
                 Assert.Contains("Zaznacz fragment zapytania", ask);
@@ -92,7 +98,6 @@ public class IdeAndEditorTests
                 await Ui.Until(() => Ui.Status(form) == "Zapytanie zwróciło 100 wierszy. Wynik obcięto do limitu 100 wierszy.");
                 Assert.Equal(100, Ui.All<DataGridView>(form).Single().Rows.Count);
 
-                var cancel = Item(form, i => i.ToolTipText == "Przerwij wykonywane zapytanie");
                 Run("&Uruchom", "SELECT SLEEP(30)");
                 await Ui.Until(() => cancel.Enabled);
                 cancel.PerformClick();
