@@ -74,9 +74,10 @@ public sealed partial class MainForm : LocalizedForm
         {
             try
             {
-                // Runs the whole box text as one command on a scoped connection. Errors are shown
-                // as a message and the text is kept for correction.
+                // Runs the whole box text as one command on a scoped connection in the object's
+                // own database. Errors are shown as a message and the text is kept for correction.
                 using var scope = await OpenScopeAsync();
+                await scope.Connection.ChangeDatabaseAsync(info.Schema);
                 using var cmd = new MySqlCommand(box.Text, scope.Connection);
                 await cmd.ExecuteNonQueryAsync();
                 MySQLFront.UiMessageBox.Show(this, "Wykonano.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -170,6 +171,7 @@ public sealed partial class MainForm : LocalizedForm
         try
         {
             using var scope = await OpenScopeAsync();
+            await scope.Connection.ChangeDatabaseAsync(info.Schema);
             using var cmd = new MySqlCommand(box.Text, scope.Connection);
             await cmd.ExecuteNonQueryAsync();
             MySQLFront.UiMessageBox.Show(this, "Wykonano.", "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -27,9 +27,10 @@ public class IdeAndEditorTests
             async Task<TreeNode> Db() => await ExpandedAsync(tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == s));
             tree.SelectedNode = (await ExpandedAsync((await Db()).Nodes[1])).Nodes[0];
             TextBox Box() => Ui.All<TextBox>(form).Single(b => b.Multiline && b is not SqlEditor);
-            // A short routine shows its CREATE statement, not the longer sql_mode beside it.
+            // A short routine shows its CREATE statement, not the longer sql_mode beside it; its text
+            // runs in its own database.
             await Ui.Until(() => Box().Text.Contains("SELECT 1 AS x"));
-            Box().Text = $"CREATE OR REPLACE PROCEDURE {s}.p() SELECT 2 AS x";
+            Box().Text = "CREATE OR REPLACE PROCEDURE p() SELECT 2 AS x";
             // The edit commands act on the focused box, not on the hidden SQL editor.
             Box().Focus();
             Box().Select(0, 0);
@@ -37,7 +38,7 @@ public class IdeAndEditorTests
             Assert.Equal(Box().TextLength, Box().SelectionLength);
             Item(form, i => i.Text == "Wykonaj").PerformClick();
             await Ui.Until(() => Ui.Status(form).StartsWith("Wykonano definicję"));
-            Box().Text = $"CREATE OR REPLACE PROCEDURE {s}.p() SELECT 3 AS x";
+            Box().Text = "CREATE OR REPLACE PROCEDURE p() SELECT 3 AS x";
             Item(form, i => i.ToolTipText?.StartsWith("Zatwierdź definicję") == true).PerformClick();
             await Ui.Until(() => TestDb.Scalar($"SELECT ROUTINE_DEFINITION FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA='{s}'") as string == "SELECT 3 AS x");
             Item(form, i => i.Text == "Wczytaj ponownie").PerformClick();
