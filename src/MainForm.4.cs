@@ -510,7 +510,7 @@ public sealed partial class MainForm : LocalizedForm
         catch (Exception ex)
         {
             // On failure the local connection is closed and disposed, all session fields and
-            // buttons are reset, and the full exception text is shown.
+            // buttons are reset, and the reason is shown.
             if (newConnection is not null)
             {
                 try { await newConnection.CloseAsync(); } catch { }
@@ -527,7 +527,7 @@ public sealed partial class MainForm : LocalizedForm
             _miDisconnect.Enabled = false;
             UpdateTitle();
             RefreshContextualMenuState();
-            ShowError("Nie udało się połączyć.\n\n" + ex);
+            ShowError("Nie udało się połączyć.\n\n" + ex.Message);
             _lbl.Text = "Brak połączenia.";
         }
         finally { SetBusy(false); }

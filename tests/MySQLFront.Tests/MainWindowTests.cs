@@ -151,5 +151,6 @@ public class MainWindowTests
         },
         f => { error = Ui.Texts(f); return Ui.Press(f, DialogResult.OK); });
         Assert.Contains("Access denied", error);
+        Assert.DoesNotContain("Exception", error);
     }
 }
