@@ -57,11 +57,12 @@ public static class GridContextMenu
         exportCsv.Click += (_, _) =>
         {
             // getTable is called on each click rather than at attach time, so exports reflect data
-            // loaded later. A null table skips the export.
+            // loaded later. A null table skips the export; the rows are those its filtered, sorted
+            // view shows.
             var table = getTable();
             if (table != null)
             {
-                ExportHelper.ExportCsvInteractive(table, "eksport");
+                ExportHelper.ExportCsvInteractive(table.DefaultView.ToTable(), "eksport");
             }
         };
 

@@ -9,7 +9,7 @@ public class DataAndFilesTests
     static readonly Func<Form, bool> OpenSession = f => Ui.Press(f, DialogResult.OK), Yes = f => Ui.Press(f, DialogResult.Yes);
 
     /// <summary>Answers Mono's file dialog (a Form) as a user does: the path typed into the file name box.</summary>
-    static Func<Form, bool> FileAnswer(string path) => f =>
+    internal static Func<Form, bool> FileAnswer(string path) => f =>
     {
         // Mono fills the dialog's folder list and file name box after it shows; answer once that is done.
         var wait = new System.Windows.Forms.Timer { Interval = 500 };

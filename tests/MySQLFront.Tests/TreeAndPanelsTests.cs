@@ -103,6 +103,7 @@ public class TreeAndPanelsTests
         string marker = TestDb.NewSchema();
         using var victim = TestDb.Open(marker);
         long victimId = Convert.ToInt64(new MySqlConnector.MySqlCommand("SELECT CONNECTION_ID()", victim).ExecuteScalar());
+        string csv = Path.Combine(Path.GetTempPath(), marker + ".csv"), exported = "";
         Ui.Run(async () =>
         {
             var form = await MainWindowTests.ConnectedAsync();
@@ -122,9 +123,14 @@ public class TreeAndPanelsTests
             Grid().CurrentCell = row.Cells["Id"];
             Grid().ContextMenuStrip!.Items[1].PerformClick();
             Assert.StartsWith(victimId + "\t", Clipboard.GetText());
+            // The export writes the rows that the filter leaves.
+            Grid().ContextMenuStrip!.Items[3].PerformClick();
             Ui.All<ToolStrip>(form).SelectMany(s => s.Items.OfType<ToolStripButton>()).First(b => b.Text == "Zakończ połączenie").PerformClick();
             await Ui.Until(() => Grid().Rows.Cast<DataGridViewRow>().All(r => r.Cells["Id"].Value?.ToString() != victimId.ToString()));
-        }, OpenSession, f => Ui.Press(f, DialogResult.Yes));
+        }, OpenSession, DataAndFilesTests.FileAnswer(csv), f => { exported = Ui.Texts(f); return Ui.Press(f, DialogResult.OK); },
+           f => Ui.Press(f, DialogResult.Yes));
+        Assert.Contains("Wyeksportowano 1 wierszy", exported);
+        Assert.Equal(2, File.ReadAllLines(csv).Length);
         Assert.ThrowsAny<Exception>(() => new MySqlConnector.MySqlCommand("SELECT 1", victim).ExecuteScalar());
     }
 
