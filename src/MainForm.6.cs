@@ -170,7 +170,9 @@ public sealed partial class MainForm : LocalizedForm
         try
         {
             using var scope = await OpenScopeAsync();
-            using var cmd = new MySqlConnector.MySqlCommand($"DROP DATABASE {Sql.EscapeId(schema)}", scope.Connection);
+            // The database activated in the tree is dropped on the main connection, which then has none.
+            var connection = string.Equals(_conn?.Database, schema, StringComparison.OrdinalIgnoreCase) ? _conn! : scope.Connection;
+            using var cmd = new MySqlConnector.MySqlCommand($"DROP DATABASE {Sql.EscapeId(schema)}", connection);
             await cmd.ExecuteNonQueryAsync();
             // The name comparison ignores case; when the dropped database is the active one, the
             // active schema and object are cleared and the content redrawn before the tree

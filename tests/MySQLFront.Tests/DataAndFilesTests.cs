@@ -150,10 +150,13 @@ public class DataAndFilesTests
             await Ui.Until(() => texts.Count == 2);
             Assert.Equal(6m, TestDb.Scalar($"SELECT SUM(id) FROM {s}.t"));
 
-            // A dropped database is no longer the one a script runs in.
+            // A dropped database, activated by a double-click, is no longer the one a script runs in.
             tree.SelectedNode = Child(tree.Nodes[0], s);
+            typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(tree.SelectedNode, MouseButtons.Left, 2, 0, 0) });
+            await Ui.Until(() => Ui.Status(form).StartsWith("Aktywna baza: " + s));
             Ui.Menu(form, "&Baza danych", "&Usuń");
-            await Ui.Until(() => Child(tree.Nodes[0], s) == null);
+            await Ui.Until(() => tree.Nodes[0].Nodes.Count > 0 && Child(tree.Nodes[0], s) == null);
             Ui.Menu(form, "&Plik", "&Import", "Wykonaj skrypt SQL z pliku...");
             await Ui.Until(() => texts.Count == 3);
         }, OpenSession, FileAnswer(P("a.sql")), FileAnswer(P("b.sql")), FileAnswer(P("c.sql")), FileAnswer(P("w.txt")),
