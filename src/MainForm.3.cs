@@ -70,7 +70,7 @@ public sealed partial class MainForm : LocalizedForm
     {
         // Only one panel is hosted at a time. The editor panel and the cached data views are
         // re-added later, so this clears the host rather than keeping old panels hidden. A focused
-        // control in it hands the focus to the tree first: Mono would send the keys on to it.
+        // control in it hands the focus to the host first: Mono would send the keys on to it.
         if (_contentHost.ContainsFocus) _contentHost.Focus();
         _contentHost.Controls.Clear();
         // In Objects mode, server-level tree nodes map to their own panels, and any other node (or
