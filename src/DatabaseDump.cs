@@ -116,12 +116,12 @@ public static class DatabaseDump
         }
 
         // These kinds are written after every table, so on replay a view or trigger is created
-        // once all tables exist.
+        // once all tables exist, and a view after the functions it calls.
         if (options.Routines)
         {
-            await WriteObjectsAsync(provider, schema, w, "VIEW", await provider.GetViewsAsync(schema), options, progress, token);
             await WriteObjectsAsync(provider, schema, w, "PROCEDURE", await provider.GetProceduresAsync(schema), options, progress, token);
             await WriteObjectsAsync(provider, schema, w, "FUNCTION", await provider.GetFunctionsAsync(schema), options, progress, token);
+            await WriteObjectsAsync(provider, schema, w, "VIEW", await provider.GetViewsAsync(schema), options, progress, token);
             await WriteObjectsAsync(provider, schema, w, "TRIGGER", await provider.GetTriggersAsync(schema), options, progress, token);
             await WriteObjectsAsync(provider, schema, w, "EVENT", await provider.GetEventsAsync(schema), options, progress, token);
             if (provider.SupportsSequences)

@@ -41,6 +41,9 @@ public sealed class ForeignKeyForm : LocalizedForm
     /// </summary>
     public string Sql { get; private set; } = "";
 
+    /// <summary>The column load of the latest referenced-table choice.</summary>
+    private Task _refLoad = Task.CompletedTask;
+
     public ForeignKeyForm(DatabaseProvider provider, string schema, string table,
         IEnumerable<ColumnMeta> columns, IEnumerable<string> tables)
     {
@@ -83,7 +86,7 @@ public sealed class ForeignKeyForm : LocalizedForm
         // is skipped when editing orders.
         foreach (var t in tables.Where(t => !string.Equals(t, table, StringComparison.OrdinalIgnoreCase)))
             _refTable.Items.Add(t);
-        _refTable.SelectedIndexChanged += async (_, _) => await LoadRefColumnsAsync();
+        _refTable.SelectedIndexChanged += async (_, _) => await (_refLoad = LoadRefColumnsAsync(_refLoad));
         Controls.Add(_refTable);
 
         Controls.Add(new Label { Text = "Kolumny nadrzędne:", AutoSize = true, Location = new Point(288, 110) });
@@ -140,10 +143,12 @@ public sealed class ForeignKeyForm : LocalizedForm
     }
 
     /// <summary>Wczytuje kolumny wybranej tabeli nadrzędnej.</summary>
-    private async Task LoadRefColumnsAsync()
+    private async Task LoadRefColumnsAsync(Task previous)
     {
-        // Clearing first means a failed load or an empty selection leaves no columns, and no
-        // checks, from the previously chosen table.
+        // The load of an earlier choice, on the same connection, ends first; clearing after it
+        // means that load's columns, like a failed load or an empty selection, leave nothing
+        // from the previously chosen table.
+        await previous;
         _refColumns.Items.Clear();
         if (_refTable.SelectedItem is not string refTable)
         {

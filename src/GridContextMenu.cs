@@ -27,11 +27,13 @@ public static class GridContextMenu
         var copyCell = new ToolStripMenuItem("Kopiuj komórkę");
         copyCell.Click += (_, _) =>
         {
-            // Does nothing when there is no current cell or its value is null.
+            // Does nothing when there is no current cell or its value is null; an empty text (a
+            // database NULL too) empties the clipboard, which SetText refuses to do.
             var value = grid.CurrentCell?.Value;
             if (value != null)
             {
-                Clipboard.SetText(Convert.ToString(value) ?? "");
+                string text = Convert.ToString(value) ?? "";
+                if (text.Length == 0) Clipboard.Clear(); else Clipboard.SetText(text);
             }
         };
 
@@ -50,7 +52,8 @@ public static class GridContextMenu
                 // then Ann. The trailing tab is trimmed below.
                 sb.Append(Convert.ToString(cell.Value)).Append('\t');
             }
-            Clipboard.SetText(sb.ToString().TrimEnd('\t'));
+            string row = sb.ToString().TrimEnd('\t');
+            if (row.Length == 0) Clipboard.Clear(); else Clipboard.SetText(row);
         };
 
         var exportCsv = new ToolStripMenuItem("Eksportuj widoczne dane do CSV...");

@@ -287,11 +287,12 @@ public sealed partial class MainForm : LocalizedForm
         AddItem(menu, "Zmień nazwę", () => SelectedObjectInGrid(grid) is { } o ? RenameTableAsync(o) : Task.CompletedTask, Keys.F2);
         AddItem(menu, "Właściwości...", () => SelectedTableInGrid(grid, schema) is { } t ? DesignExistingTableAsync(t) : Task.CompletedTask, Keys.Control | Keys.Enter);
         grid.ContextMenuStrip = menu;
-        // Any mouse button pressed on a data row clears the current selection. Presses on the
-        // header, where RowIndex is -1, leave the selection as it is.
+        // Any mouse button pressed on a data row makes that row the only selected one, so a
+        // right click picks the row the menu acts on. Presses on the header, where RowIndex is
+        // -1, leave the selection as it is.
         grid.CellMouseDown += (_, e) =>
         {
-            if (e.RowIndex >= 0) grid.ClearSelection();
+            if (e.RowIndex >= 0) { grid.ClearSelection(); grid.Rows[e.RowIndex].Selected = true; }
         };
         btnRefresh.Click += async (_, _) => await LoadAsync();
         grid.CellDoubleClick += async (_, _) => await RunUiActionAsync(() =>
@@ -725,6 +726,8 @@ public sealed partial class MainForm : LocalizedForm
         var toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
         DataGridView grid = new()
         {
+            // These kinds show the server's own SHOW columns, which UiLanguage leaves untranslated.
+            Tag = kind is NodeKind.Processes or NodeKind.Plugins or NodeKind.Engines or NodeKind.Galera ? "dane" : null,
             Dock = DockStyle.Fill,
             ReadOnly = true,
             AllowUserToAddRows = false,

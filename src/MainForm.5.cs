@@ -122,18 +122,20 @@ public sealed partial class MainForm : LocalizedForm
         // the early return inside the loop.
         using var scope = await OpenScopeAsync();
         // ORDER BY with LIMIT 1 makes the hit deterministic: the alphabetically first schema, then
-        // the first name within it.
+        // the first name within it. System schemas that the tree hides are left out, so their
+        // objects never shadow a match in a database of the tree.
         var queries = new[] {
             "SELECT TABLE_SCHEMA, TABLE_NAME FROM information_schema.TABLES WHERE TABLE_NAME LIKE @t " +
-            "ORDER BY TABLE_SCHEMA, TABLE_NAME LIMIT 1",
+            "AND FIND_IN_SET(TABLE_SCHEMA, @hidden) = 0 ORDER BY TABLE_SCHEMA, TABLE_NAME LIMIT 1",
             "SELECT ROUTINE_SCHEMA, ROUTINE_NAME FROM information_schema.ROUTINES WHERE ROUTINE_NAME LIKE @t " +
-            "ORDER BY ROUTINE_SCHEMA, ROUTINE_NAME LIMIT 1" };
+            "AND FIND_IN_SET(ROUTINE_SCHEMA, @hidden) = 0 ORDER BY ROUTINE_SCHEMA, ROUTINE_NAME LIMIT 1" };
         foreach (var sql in queries)
         {
             using var cmd = new MySqlCommand(sql, scope.Connection);
             // The term is bound as a parameter and wrapped in % on both sides, so it matches
             // anywhere in the name.
             cmd.Parameters.AddWithValue("@t", "%" + term + "%");
+            cmd.Parameters.AddWithValue("@hidden", _settings.ShowSystemDatabases ? "" : string.Join(",", SystemSchemas));
             using var r = await cmd.ExecuteReaderAsync();
             // Only the first row is read. If the TABLES query returns no row, the loop goes on to
             // ROUTINES, and null means neither matched.

@@ -19,11 +19,11 @@ public sealed partial class MainForm : LocalizedForm
 {
     /// <summary>
     /// Streams a whole table straight from a data reader into a file, with no DataTable, using the
-    /// cancellable _runCts token.
+    /// cancellable _runCts token. While a run or another export holds that token, it does nothing.
     /// </summary>
     private async Task ExportTableAsync(NodeInfo info, bool csv)
     {
-        if (_conn == null) return;
+        if (_conn == null || _busy) return;
         using var dialog = new SaveFileDialog
         {
             Filter = csv ? "Plik CSV (*.csv)|*.csv" : "Skrypt SQL (*.sql)|*.sql",
@@ -205,7 +205,13 @@ public sealed partial class MainForm : LocalizedForm
     {
         // Removing from the end keeps the indices of pages not yet visited valid.
         for (int i = _resultsTabs.TabPages.Count - 1; i >= 0; i--)
-            if (Equals(_resultsTabs.TabPages[i].Tag, "query")) _resultsTabs.TabPages.RemoveAt(i);
+            if (Equals(_resultsTabs.TabPages[i].Tag, "query"))
+            {
+                // The removed page is disposed with its grid, so repeated runs leave no handles behind.
+                var page = _resultsTabs.TabPages[i];
+                _resultsTabs.TabPages.RemoveAt(i);
+                page.Dispose();
+            }
     }
 
     private void AddResultTab(string title, DataTable dt)

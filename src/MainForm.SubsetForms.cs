@@ -62,7 +62,7 @@ sealed partial class MainForm
         /// <summary>Tworzy nowe konto (gdy <paramref name="account"/> jest null) lub zmienia ustawienia istniejącego.</summary>
         internal async Task EditAccountAsync(UserAccount? account)
         {
-            var dlg = new EditUserDialog(owner, account);
+            using var dlg = new EditUserDialog(owner, account);
             // On cancel nothing is sent and no scope is opened.
             if (dlg.ShowDialog(owner) != DialogResult.OK) return;
             try

@@ -185,8 +185,8 @@ namespace MySQLFront
         {
             int idx = _grid.CurrentRow?.Index ?? -1;
             if (idx >= 0 && idx < _grid.Rows.Count - 1) { SetCurrentRow(idx + 1); return; }
-            // A page shorter than PageSize means no rows follow, so navigation stops here.
-            if (_grid.Rows.Count < PageSize) return; // już ostatni wiersz
+            // No rows follow this page once it reaches the filtered total, so navigation stops here.
+            if (_offset + _grid.Rows.Count >= _totalRows) return; // już ostatni wiersz
             _offset += PageSize;
             await LoadAsync();
             MoveFirstPublic();
@@ -343,10 +343,14 @@ namespace MySQLFront
             var changes = _data.GetChanges();
             if (changes == null) return;
 
-            using var conn = await OpenAsync();
-            using var tx = await conn.BeginTransactionAsync();
+            // The connection opens inside the try, so an unreachable server is reported like a
+            // failed statement.
+            MySqlConnection? conn = null;
+            MySqlTransaction? tx = null;
             try
             {
+                conn = await OpenAsync();
+                tx = await conn.BeginTransactionAsync();
                 foreach (DataRow row in changes.Rows)
                 {
                     switch (row.RowState)
@@ -372,9 +376,10 @@ namespace MySQLFront
             {
                 // Rollback undoes every statement already sent in this save, so the table is
                 // either fully updated or left unchanged.
-                await tx.RollbackAsync();
+                if (tx != null) await tx.RollbackAsync();
                 UiMessageBox.Show(this, "Nie udało się zapisać zmian:\n\n" + ex.Message, "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            finally { tx?.Dispose(); conn?.Dispose(); }
         }
 
         async Task ExecuteInsertAsync(MySqlConnection conn, MySqlTransaction tx, DataRow row)

@@ -46,9 +46,18 @@ public sealed class TableStructureView : LocalizedUserControl
 
         var toolStrip = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
         var btnRefresh = new ToolStripButton("Odśwież") { DisplayStyle = ToolStripItemDisplayStyle.Text };
-        btnRefresh.Click += async (_, _) => await LoadAsync();
+        // As in AddOp, a failed connection or query ends in a message box, not in the handler.
+        btnRefresh.Click += async (_, _) =>
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { UiMessageBox.Show(this, ex.Message, "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        };
         var btnDesigner = new ToolStripButton("Projektuj tabelę...") { DisplayStyle = ToolStripItemDisplayStyle.Text };
-        btnDesigner.Click += async (_, _) => await OpenDesignerAsync();
+        btnDesigner.Click += async (_, _) =>
+        {
+            try { await OpenDesignerAsync(); }
+            catch (Exception ex) { UiMessageBox.Show(this, ex.Message, "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        };
         // Buttons are added in this order, so the designer button appears left of refresh even
         // though refresh is created first.
         toolStrip.Items.Add(btnDesigner);

@@ -90,10 +90,12 @@ public class DataAndFilesTests
     {
         string s = TestDb.NewSchema();
         TestDb.Exec($"CREATE TABLE {s}.k (a INT, b INT, v TEXT, PRIMARY KEY (a, b)); INSERT INTO {s}.k VALUES (1,1,'x'),(1,2,'y'),(2,1,'z')");
+        string connection = TestDb.ConnectionString();
+        var texts = new List<string>();
         Ui.Run(async () =>
         {
             var host = new Form();
-            var view = new TableDataView(() => TestDb.ConnectionString(), s, "k");
+            var view = new TableDataView(() => connection, s, "k");
             host.Controls.Add(view);
             host.Show();
             await view.LoadAsync();
@@ -101,8 +103,13 @@ public class DataAndFilesTests
             view.Data.Rows[0]["v"] = "X";
             Ui.All<DataGridView>(view).Single().Rows[1].Selected = true;
             view.DeleteSelectedPublic();
+            // A save that cannot reach the server says so and keeps the changes for the next one.
+            connection = TestDb.Unreachable();
             await view.SavePublic();
-        }, Yes);
+            connection = TestDb.ConnectionString();
+            await view.SavePublic();
+        }, Yes, Capture(texts));
+        Assert.Contains("Nie udało się zapisać zmian:", texts.Single());
         Assert.Equal("1:3:X,2:1:z", TestDb.Scalar($"SELECT GROUP_CONCAT(a, ':', b, ':', v ORDER BY a, b) FROM {s}.k"));
     }
 
@@ -225,8 +232,8 @@ public class DataAndFilesTests
     {
         string s = TestDb.NewSchema(), path = Path.Combine(Dir(), "d.sql");
         TestDb.Exec($"USE {s}; CREATE TABLE t (id INT PRIMARY KEY, b VARBINARY(4), g INT AS (id * 2)); INSERT INTO t (id, b) VALUES (1, ''), (2, NULL); " +
-            "CREATE VIEW v AS SELECT id FROM t; CREATE PROCEDURE p() SELECT 7; CREATE TRIGGER tr BEFORE INSERT ON t FOR EACH ROW SET NEW.b = 'x'; " +
-            "CREATE FUNCTION f(x INT) RETURNS INT DETERMINISTIC BEGIN DECLARE y INT; SET y = x + 1; RETURN y; END");
+            "CREATE PROCEDURE p() SELECT 7; CREATE TRIGGER tr BEFORE INSERT ON t FOR EACH ROW SET NEW.b = 'x'; " +
+            "CREATE FUNCTION f(x INT) RETURNS INT DETERMINISTIC BEGIN DECLARE y INT; SET y = x + 1; RETURN y; END; CREATE VIEW v AS SELECT f(id) AS id FROM t");
         using (var c = TestDb.Open())
             await DatabaseDump.WriteAsync(await DatabaseProvider.DetectAsync(c), s, path, new DatabaseDump.Options());
         TestDb.Exec("DROP DATABASE " + s);

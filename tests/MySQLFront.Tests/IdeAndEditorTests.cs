@@ -67,6 +67,30 @@ public class IdeAndEditorTests
     }
 
     [Fact]
+    public void StructureViewReportsAServerItCannotReach()
+    {
+        string s = TestDb.NewSchema(), connection = TestDb.ConnectionString();
+        TestDb.Exec($"CREATE TABLE {s}.t (id INT PRIMARY KEY)");
+        var texts = new List<string>();
+        Func<Form, bool> capture = f => { texts.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); };
+        Ui.Run(async () =>
+        {
+            var host = new Form();
+            var view = new TableStructureView(() => connection, s, "t");
+            host.Controls.Add(view);
+            host.Show();
+            await view.LoadAsync();
+            connection = TestDb.Unreachable();
+            Item(view, i => i.Text == "Odśwież").PerformClick();
+            await Ui.Until(() => texts.Count == 1);
+            Item(view, i => i.Text == "Projektuj tabelę...").PerformClick();
+            await Ui.Until(() => texts.Count == 2);
+        }, capture, capture);
+        Assert.All(texts, t => Assert.StartsWith("MySQLFront\n", t));
+        TestDb.Exec("DROP DATABASE " + s);
+    }
+
+    [Fact]
     public void EditorRunsTextAndSelectionCutsAtLimitLogsAndCancels()
     {
         string s = TestDb.NewSchema();
@@ -101,6 +125,12 @@ public class IdeAndEditorTests
 
                 Run("&Uruchom", "SELECT SLEEP(30)");
                 await Ui.Until(() => cancel.Enabled);
+                // A table export waits while the run is busy, so the stop command still reaches the run.
+                tree.SelectedNode = tree.SelectedNode.Parent;
+                var objects = Ui.All<DataGridView>(form).Single();
+                await Ui.Until(() => objects.Rows.Count == 1);
+                objects.Rows[0].Selected = true;
+                objects.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Eksport do CSV...").PerformClick();
                 cancel.PerformClick();
                 await Ui.Until(() => Ui.Status(form) == "Zapytanie przerwane przez użytkownika.");
 
@@ -113,7 +143,7 @@ public class IdeAndEditorTests
                 Ui.Menu(form, "&Plik", "&Zamknij");
                 Ui.Menu(form, "&Plik", "&Zamknij");
                 Assert.Empty(Ui.All<TabControl>(form).Single().TabPages);
-            }, Ok, f => { ask = Ui.Texts(f); return Ui.Press(f, DialogResult.OK); });
+            }, Ok, f => { ask = Ui.Texts(f); return Ui.Press(f, DialogResult.OK); }, DataAndFilesTests.FileAnswer(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv")));
         }
         finally { settings.MaxResultRows = limit; settings.Save(); }
         TestDb.Exec("DROP DATABASE " + s);

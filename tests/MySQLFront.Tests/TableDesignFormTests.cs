@@ -63,6 +63,25 @@ public class TableDesignFormTests
     });
 
     [Fact]
+    public void ForeignKeyDialogListsTheColumnsOfTheLastChosenTable() => Ui.Run(async () =>
+    {
+        string db = TestDb.NewSchema();
+        TestDb.Exec($"CREATE TABLE {db}.a (x INT PRIMARY KEY); CREATE TABLE {db}.b (y INT PRIMARY KEY); CREATE TABLE {db}.t (id INT PRIMARY KEY, r INT)");
+        using var conn = TestDb.Open();
+        var provider = await DatabaseProvider.DetectAsync(conn);
+        using var form = new ForeignKeyForm(provider, db, "t", await provider.GetColumnsAsync(db, "t"), new[] { "a", "b", "t" });
+        form.Show();
+        // The second choice comes while the first table's columns still load.
+        var refTable = Ui.All<ComboBox>(form).First();
+        refTable.SelectedIndex = 0;
+        refTable.SelectedIndex = 1;
+        var refColumns = Ui.All<CheckedListBox>(form).Last();
+        await Ui.Until(() => refColumns.Items.Count > 0);
+        await Task.Delay(500);
+        Assert.Equal(new[] { "y" }, refColumns.Items.Cast<string>());
+    });
+
+    [Fact]
     public void EmptyNameOrFailingStatementKeepsTheDialogOpen()
     {
         var texts = new List<string>();

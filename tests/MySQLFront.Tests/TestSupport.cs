@@ -23,6 +23,9 @@ internal static class TestDb
         return account.ToBuilder().ConnectionString;
     }
 
+    /// <summary>The test server's connection string with a port where nothing listens.</summary>
+    public static string Unreachable() => new MySqlConnectionStringBuilder(ConnectionString()) { Port = 1 }.ConnectionString;
+
     public static MySqlConnection Open(string? database = null)
     {
         var connection = new MySqlConnection(ConnectionString(database));

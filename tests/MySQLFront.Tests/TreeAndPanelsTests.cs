@@ -28,7 +28,7 @@ public class TreeAndPanelsTests
     {
         string schema = TestDb.NewSchema(), other = TestDb.NewSchema();
         TestDb.Exec($"CREATE TABLE {schema}.t1 (id INT PRIMARY KEY); CREATE VIEW {schema}.v1 AS SELECT 1 AS x; " +
-            $"CREATE PROCEDURE {schema}.p1() SELECT 1; CREATE TABLE {other}.ukryta (id INT)");
+            $"CREATE PROCEDURE {schema}.p1() SELECT 1; CREATE TABLE {other}.ukryta_processlist (id INT)");
         Ui.Run(async () =>
         {
             var form = await MainWindowTests.ConnectedAsync();
@@ -42,8 +42,10 @@ public class TreeAndPanelsTests
 
             Search(form, "v1");
             Assert.Equal("v1", tree.SelectedNode.Text);
-            Search(form, "ukryta");
-            await Ui.Until(() => tree.SelectedNode?.Text == "ukryta");
+            // A table of a database that is not loaded yet is found on the server, past the hidden
+            // information_schema.PROCESSLIST.
+            Search(form, "processlist");
+            await Ui.Until(() => tree.SelectedNode?.Text == "ukryta_processlist");
             Search(form, "brak-takiego-obiektu");
             await Ui.Until(() => Ui.Status(form).StartsWith("Nie znaleziono obiektu"));
 
@@ -72,10 +74,11 @@ public class TreeAndPanelsTests
             Assert.Equal(("towary", "2", "BASE TABLE"), ((string)rows[0]["Nazwa"], (string)rows[0]["Wierszy"], (string)rows[0]["Klasyfikacja"]));
             Assert.Equal(("widok", "VIEW"), ((string)rows[1]["Nazwa"], (string)rows[1]["Klasyfikacja"]));
 
+            // The menu acts on the row that the right click picks.
             void Act(int row, string item)
             {
-                Grid().Rows[row].Selected = true;
-                Grid().CurrentCell = Grid().Rows[row].Cells[0];
+                typeof(DataGridView).GetMethod("OnCellMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Grid(), new object[] { new DataGridViewCellMouseEventArgs(0, row, 1, 1, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0)) });
                 Grid().ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == item).PerformClick();
             }
             Act(1, "Kopiuj nazwę");
@@ -119,7 +122,12 @@ public class TreeAndPanelsTests
             filter.Text = marker;
             var row = Assert.Single(Grid().Rows.Cast<DataGridViewRow>());
             Assert.Equal(victimId.ToString(), row.Cells["Id"].Value?.ToString());
+            // The server's own column names stay as they are; a NULL cell copies as empty text.
+            Assert.Equal("User", Grid().Columns["User"].HeaderText);
             row.Selected = true;
+            Grid().CurrentCell = row.Cells["Info"];
+            Grid().ContextMenuStrip!.Items[0].PerformClick();
+            Assert.Equal("", Clipboard.GetText());
             Grid().CurrentCell = row.Cells["Id"];
             Grid().ContextMenuStrip!.Items[1].PerformClick();
             Assert.StartsWith(victimId + "\t", Clipboard.GetText());
