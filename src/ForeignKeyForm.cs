@@ -145,9 +145,9 @@ public sealed class ForeignKeyForm : LocalizedForm
     /// <summary>Wczytuje kolumny wybranej tabeli nadrzędnej.</summary>
     private async Task LoadRefColumnsAsync(Task previous)
     {
-        // The load of an earlier choice, on the same connection, ends first; clearing after it
-        // means that load's columns, like a failed load or an empty selection, leave nothing
-        // from the previously chosen table.
+        // A load for an earlier choice shares the connection, so it ends first. Clearing after it
+        // means that neither its columns nor a failed load or an empty selection leave anything,
+        // or any checks, from a previously chosen table.
         await previous;
         _refColumns.Items.Clear();
         if (_refTable.SelectedItem is not string refTable)
