@@ -154,7 +154,8 @@ public class DataAndFilesTests
             await Ui.Until(() => texts.Count == 1);
             tree.SelectedNode = Child(tree.Nodes[0], s);
             Ui.Menu(form, "&Plik", "&Import", "Wykonaj skrypt SQL z pliku...");
-            await Ui.Until(() => texts.Count == 2);
+            // The failed run ends (and is no longer busy) once its error box is closed.
+            await Ui.Until(() => texts.Count == 2 && form.Cursor == Cursors.Default);
             Assert.Equal(6m, TestDb.Scalar($"SELECT SUM(id) FROM {s}.t"));
 
             // A dropped database, activated by a double-click, is no longer the one a script runs in.
