@@ -42,8 +42,10 @@ public class ScriptAndSettingsTests
             SqlFormatter.Format("select a, 'from x', `where` from t left join u on t.id = u.id where left(b, 1) = 'a' -- order by\n  order by a"));
     }
 
+    // Made on the window thread like every form: under Mono the first thread that makes one
+    // receives the work posted to every window thread.
     [Fact]
-    public void OptionsDialogResultRoundTripsThroughSettingsFile()
+    public void OptionsDialogResultRoundTripsThroughSettingsFile() => Ui.Run(async () =>
     {
         var original = new AppSettings();
         using var form = new OptionsForm(original);
@@ -62,7 +64,8 @@ public class ScriptAndSettingsTests
         Assert.Equal(("en", "DejaVu Sans Mono", 12.5f, 7, 500, "latin2", true),
             (loaded.LanguageCode, loaded.EditorFontName, loaded.EditorFontSize, loaded.DefaultPageSize, loaded.MaxResultRows, loaded.DefaultCharset, loaded.ShowSystemDatabases));
         Assert.Equal(("pl", 10f), (original.LanguageCode, original.EditorFontSize));
-    }
+        await Task.CompletedTask;
+    });
 
     [Fact]
     public void SettingsFileWithBadValuesLoadsDefaults()
