@@ -23,7 +23,7 @@ public class DataAndFilesTests
         return true;
     };
 
-    static Func<Form, bool> Capture(List<string> texts) => f => { texts.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); };
+    internal static Func<Form, bool> Capture(List<string> texts) => f => { texts.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); };
 
     static string Dir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 

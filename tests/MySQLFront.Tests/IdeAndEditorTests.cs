@@ -72,7 +72,6 @@ public class IdeAndEditorTests
         string s = TestDb.NewSchema(), connection = TestDb.ConnectionString();
         TestDb.Exec($"CREATE TABLE {s}.t (id INT PRIMARY KEY)");
         var texts = new List<string>();
-        Func<Form, bool> capture = f => { texts.Add(Ui.Texts(f)); return Ui.Press(f, DialogResult.OK); };
         Ui.Run(async () =>
         {
             var host = new Form();
@@ -85,7 +84,7 @@ public class IdeAndEditorTests
             await Ui.Until(() => texts.Count == 1);
             Item(view, i => i.Text == "Projektuj tabelę...").PerformClick();
             await Ui.Until(() => texts.Count == 2);
-        }, capture, capture);
+        }, DataAndFilesTests.Capture(texts), DataAndFilesTests.Capture(texts));
         Assert.All(texts, t => Assert.StartsWith("MySQLFront\n", t));
         TestDb.Exec("DROP DATABASE " + s);
     }
