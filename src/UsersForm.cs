@@ -1,6 +1,6 @@
 /*
  * The "Użytkownicy i uprawnienia" window: the account list (its logic and handlers live in
- * MainForm.SubsetForms.cs), privileges granted and revoked per scope (a database or * for global),
+ * UsersForm.Accounts.cs), privileges granted and revoked per scope (a database or * for global),
  * and the selected account's SHOW GRANTS. EditUserDialog asks for the name, host, password and
  * limits of a new or changed account; the list logic saves them.
  */
