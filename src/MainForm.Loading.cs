@@ -106,7 +106,7 @@ namespace MySQLFront {
         AdjustColumns();
         // The label pairs the list type with the row count. For example, 12 rows under Processes
         // yield a count of 12.
-        owner._lbl.Text = kind switch {
+        owner._statusLabel.Text = kind switch {
           NodeKind.Processes    => $"Połączenia: {dt.Rows.Count}",
           NodeKind.Variables    => $"Zmienne serwera: {dt.Rows.Count}",
           NodeKind.ServerStatus => $"Wskaźniki serwera: {dt.Rows.Count}",
@@ -156,7 +156,7 @@ namespace MySQLFront {
     private void MarkObjectAction(string text, string kind) {
       _sqlLog.Insert(0, (DateTime.Now, $"-- {kind}: {text}"));
       RefreshLogBox();
-      _lbl.Text = text;
+      _statusLabel.Text = text;
     }
 
     private async Task LoadCreateDefinitionAsync(NodeInfo info, TextBox box) {

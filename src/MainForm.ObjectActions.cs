@@ -230,7 +230,7 @@ public sealed partial class MainForm : LocalizedForm
             if (!changed) return;
             InvalidateObjectCaches(info.Schema + "." + info.Name);
             if (_mode is ViewMode.ObjectIde or ViewMode.SqlEditor) RenderContent();
-            _lbl.Text = $"Zmieniono strukturę {info.Schema}.{info.Name}.";
+            _statusLabel.Text = $"Zmieniono strukturę {info.Schema}.{info.Name}.";
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -262,7 +262,7 @@ public sealed partial class MainForm : LocalizedForm
             // as OPTIMIZE TABLE followed by the Sql.Qualified name.
             _sqlLog.Insert(0, (DateTime.Now, keyword + " TABLE " + Sql.Qualified(info.Schema, info.Name)));
             RefreshLogBox();
-            _lbl.Text = $"{keyword} TABLE {info.Schema}.{info.Name} — gotowe.";
+            _statusLabel.Text = $"{keyword} TABLE {info.Schema}.{info.Name} — gotowe.";
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -282,7 +282,7 @@ public sealed partial class MainForm : LocalizedForm
             using var scope = await OpenScopeAsync();
             await SchemaOps.DuplicateTableAsync(scope.Provider, info.Schema, info.Name, dlg.Value.Trim(), withData);
             await PopulateTreeAsync();
-            _lbl.Text = "Utworzono kopię tabeli: " + info.Schema + "." + dlg.Value.Trim();
+            _statusLabel.Text = "Utworzono kopię tabeli: " + info.Schema + "." + dlg.Value.Trim();
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -325,9 +325,9 @@ public sealed partial class MainForm : LocalizedForm
             using var scope = await OpenScopeAsync();
             // Progress is created here on the UI thread, so the dump's progress reports update the
             // status label on that thread.
-            var progress = new Progress<string>(s => _lbl.Text = "Zrzut: " + s);
+            var progress = new Progress<string>(s => _statusLabel.Text = "Zrzut: " + s);
             await DatabaseDump.WriteAsync(scope.Provider, schema, dlg.FilePath, dlg.Options, progress);
-            _lbl.Text = "Zrzut bazy " + schema + " zapisany: " + dlg.FilePath;
+            _statusLabel.Text = "Zrzut bazy " + schema + " zapisany: " + dlg.FilePath;
             UiMessageBox.Show(this, "Zapisano zrzut bazy " + schema + " do:\n" + dlg.FilePath, "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex) { ShowError("Błąd zrzutu: " + ex.Message); }
@@ -372,12 +372,12 @@ public sealed partial class MainForm : LocalizedForm
                 // transaction wraps the loop.
                 done++;
                 // The status label is updated every 20 statements, e.g. at 20, 40 and 60.
-                if (done % 20 == 0) _lbl.Text = $"Skrypt: {done}/{statements.Count} — {Plural.Statements(done)} wykonanych...";
+                if (done % 20 == 0) _statusLabel.Text = $"Skrypt: {done}/{statements.Count} — {Plural.Statements(done)} wykonanych...";
             }
             _sqlLog.Insert(0, (DateTime.Now, $"-- skrypt z pliku: {ofd.FileName} ({Plural.Statements(done)})"));
             RefreshLogBox();
             await PopulateTreeAsync();
-            _lbl.Text = $"Wykonano {Plural.Statements(done)} z pliku {Path.GetFileName(ofd.FileName)}.";
+            _statusLabel.Text = $"Wykonano {Plural.Statements(done)} z pliku {Path.GetFileName(ofd.FileName)}.";
             UiMessageBox.Show(this, "Wykonano " + Plural.Statements(done) + ".", "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex) { ShowError($"Błąd w poleceniu nr {done + 1}:\n\n{ex.Message}"); }

@@ -49,7 +49,7 @@ public sealed partial class MainForm : LocalizedForm
                 }
                 list.EndUpdate();
                 header.Text = $"Użytkownik ({accounts.Count})";
-                owner._lbl.Text = $"Konta serwera: {accounts.Count}";
+                owner._statusLabel.Text = $"Konta serwera: {accounts.Count}";
             }
             catch (Exception ex) { owner.ShowError(ex.Message); }
         }

@@ -355,7 +355,7 @@ public sealed partial class MainForm : LocalizedForm
         catch (ExternalException e) { Status(e.Message); }
     }
 
-    private void Status(string text) => _lbl.Text = text;
+    private void Status(string text) => _statusLabel.Text = text;
 
     private static string ReplicationThreadText(string? state, string? running) =>
         string.IsNullOrEmpty(state) ? running ?? "" : $"{running} ({state})";
@@ -603,7 +603,7 @@ public sealed partial class MainForm : LocalizedForm
             broken = broken.Distinct().ToList();
             if (broken.Count == 0)
             {
-                _lbl.Text = "Tabele uprawnień są w porządku.";
+                _statusLabel.Text = "Tabele uprawnień są w porządku.";
                 UiMessageBox.Show(this, "Sprawdzenie nie wykazało uszkodzeń tabel uprawnień.",
                     "MySQLFront", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -647,7 +647,7 @@ public sealed partial class MainForm : LocalizedForm
             }
             AddResultTab("Tabele uprawnień — naprawa", repairReport);
             // Passes the count of repaired tables, with three noun forms, to Plural.Of.
-            _lbl.Text = "Naprawa tabel uprawnień: " + Plural.Of(broken.Count, "tabela", "tabele", "tabel") + ".";
+            _statusLabel.Text = "Naprawa tabel uprawnień: " + Plural.Of(broken.Count, "tabela", "tabele", "tabel") + ".";
         }
         catch (Exception e)
         {
@@ -671,7 +671,7 @@ public sealed partial class MainForm : LocalizedForm
             // log box is then redrawn.
             _sqlLog.Insert(0, (DateTime.Now, dlg.Sql));
             RefreshLogBox();
-            _lbl.Text = "Utworzono sekwencję w bazie " + schema + ".";
+            _statusLabel.Text = "Utworzono sekwencję w bazie " + schema + ".";
         }
         catch (Exception e)
         {
@@ -691,7 +691,7 @@ public sealed partial class MainForm : LocalizedForm
             if (form.ShowDialog(this) != DialogResult.OK) return;
             // Odśwież widok kont, jeśli jest otwarty.
             if (_activeObject?.Kind == NodeKind.Users) RenderContent();
-            _lbl.Text = "Dodano konto użytkownika.";
+            _statusLabel.Text = "Dodano konto użytkownika.";
         }
         catch (Exception e)
         {

@@ -51,9 +51,9 @@ public sealed partial class MainForm : LocalizedForm
             using var reader = await cmd.ExecuteReaderAsync(_runCts.Token);
             if (csv) await ExportHelper.WriteCsvAsync(reader, dialog.FileName, _runCts.Token);
             else await ExportHelper.WriteSqlInsertsAsync(reader, info.Schema, info.Name, dialog.FileName, _runCts.Token);
-            _lbl.Text = "Eksport zakończony: " + dialog.FileName;
+            _statusLabel.Text = "Eksport zakończony: " + dialog.FileName;
         }
-        catch (OperationCanceledException) { _lbl.Text = "Eksport przerwany przez użytkownika."; }
+        catch (OperationCanceledException) { _statusLabel.Text = "Eksport przerwany przez użytkownika."; }
         catch (Exception ex) { ShowError(ex.Message); }
         finally { _runCts.Dispose(); _runCts = null; SetBusy(false); }
     }
@@ -163,7 +163,7 @@ public sealed partial class MainForm : LocalizedForm
         }
         catch (Exception ex) when (ex is OperationCanceledException || _runCts.IsCancellationRequested)
         {
-            _lbl.Text = "Zapytanie przerwane przez użytkownika.";
+            _statusLabel.Text = "Zapytanie przerwane przez użytkownika.";
         }
         catch (Exception ex) { ShowError(ex.Message); }
         finally { _runCts.Dispose(); _runCts = null; SetBusy(false); }
@@ -183,14 +183,14 @@ public sealed partial class MainForm : LocalizedForm
             // The number is counted after query tabs are cleared, so it counts only the remaining
             // tabs. With just the log tab open, the title becomes "Wynik 2".
             AddResultTab($"{titlePrefix} {_resultsTabs.TabPages.Count + 1}", dt);
-            _lbl.Text = $"Zapytanie zwróciło {dt.Rows.Count} wierszy." +
+            _statusLabel.Text = $"Zapytanie zwróciło {dt.Rows.Count} wierszy." +
                 (truncated ? $" Wynik obcięto do limitu {_settings.MaxResultRows} wierszy." : "");
         }
         else
         {
             reader.Close();
             ClearQueryTabs();
-            _lbl.Text = $"Wykonano. Dotkniętych rekordów: {reader.RecordsAffected}.";
+            _statusLabel.Text = $"Wykonano. Dotkniętych rekordów: {reader.RecordsAffected}.";
         }
         // A statement is logged only when it succeeds. An exception above skips this, so failed or
         // cancelled runs stay out of the log.
@@ -255,7 +255,7 @@ public sealed partial class MainForm : LocalizedForm
         var cts = _runCts;
         if (cts == null || cts.IsCancellationRequested) return;
         _runCts.Cancel();
-        _lbl.Text = "Przerywanie zapytania...";
+        _statusLabel.Text = "Przerywanie zapytania...";
     }
 
     private void ShowError(string message)

@@ -504,7 +504,7 @@ public sealed partial class MainForm : LocalizedForm
             _miDisconnect.Enabled = true;
             await PopulateTreeAsync();
             UpdateTitle();
-            _lbl.Text = $"Połączono: {acc.DisplayName} ({acc.Host}:{acc.Port}) — {_provider.EngineLabel} {_provider.Version.Raw} — {tlsStatus}";
+            _statusLabel.Text = $"Połączono: {acc.DisplayName} ({acc.Host}:{acc.Port}) — {_provider.EngineLabel} {_provider.Version.Raw} — {tlsStatus}";
             RefreshContextualMenuState();
         }
         catch (Exception ex)
@@ -528,7 +528,7 @@ public sealed partial class MainForm : LocalizedForm
             UpdateTitle();
             RefreshContextualMenuState();
             ShowError("Nie udało się połączyć.\n\n" + ex.Message);
-            _lbl.Text = "Brak połączenia.";
+            _statusLabel.Text = "Brak połączenia.";
         }
         finally { SetBusy(false); }
     }
@@ -584,7 +584,7 @@ public sealed partial class MainForm : LocalizedForm
         SetMode(ViewMode.SqlEditor);
         UpdateTitle();
         RefreshContextualMenuState();
-        _lbl.Text = "Rozłączono.";
+        _statusLabel.Text = "Rozłączono.";
     }
 
     private static ImageList BuildTreeIcons()

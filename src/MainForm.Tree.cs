@@ -32,7 +32,7 @@ public sealed partial class MainForm : LocalizedForm
         if (term.Length == 0) return;
         // Without a connection neither the tree nor the server can be searched, so the label
         // explains why nothing happens.
-        if (_conn == null) { _lbl.Text = "Brak połączenia — nie ma czego szukać."; return; }
+        if (_conn == null) { _statusLabel.Text = "Brak połączenia — nie ma czego szukać."; return; }
 
         // Loaded nodes are checked first, so repeated searches step through matches already in the
         // tree without a server round trip.
@@ -44,12 +44,12 @@ public sealed partial class MainForm : LocalizedForm
             // The server lookup yields at most one object, and a table or view name match always
             // wins over routines.
             var found = await FindObjectOnServerAsync(term);
-            if (found == null) { _lbl.Text = $"Nie znaleziono obiektu pasującego do „{term}”."; return; }
+            if (found == null) { _statusLabel.Text = $"Nie znaleziono obiektu pasującego do „{term}”."; return; }
             var (schema, name) = found.Value;
             var dbNode = FindDatabaseNode(schema);
             // The schema's node may be missing from the tree; the label then names the object
             // found but nothing is selected.
-            if (dbNode == null) { _lbl.Text = $"Znaleziono {schema}.{name}, ale bazy {schema} nie ma w drzewie (ukryte bazy systemowe?)."; return; }
+            if (dbNode == null) { _statusLabel.Text = $"Znaleziono {schema}.{name}, ale bazy {schema} nie ma w drzewie (ukryte bazy systemowe?)."; return; }
             // A database node that is not yet loaded is filled before expanding, so its child
             // nodes exist for the name match below.
             if (dbNode.Tag is NodeInfo db && !db.Loaded) await LoadNodeChildrenAsync(dbNode, db);
@@ -60,7 +60,7 @@ public sealed partial class MainForm : LocalizedForm
             var match = dbNode.Nodes.Cast<TreeNode>()
                 .FirstOrDefault(n => string.Equals(n.Text, name, StringComparison.OrdinalIgnoreCase));
             if (match != null) SelectFoundNode(match, term);
-            else _lbl.Text = $"Znaleziono {schema}.{name} — obiekt jest w podkatalogu bazy {schema}.";
+            else _statusLabel.Text = $"Znaleziono {schema}.{name} — obiekt jest w podkatalogu bazy {schema}.";
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -72,7 +72,7 @@ public sealed partial class MainForm : LocalizedForm
         _tree.SelectedNode = node;
         node.EnsureVisible();
         _tree.Focus();
-        _lbl.Text = $"Znaleziono: {node.Text} (szukane: „{term}”)";
+        _statusLabel.Text = $"Znaleziono: {node.Text} (szukane: „{term}”)";
     }
 
     /// <summary>Szuka po wszystkich rozwiniętych (załadowanych) węzłach, poczynając od bieżącego.</summary>
@@ -217,7 +217,7 @@ public sealed partial class MainForm : LocalizedForm
             // ChangeDatabaseAsync sets the default schema for unqualified names on this
             // connection.
             await _conn.ChangeDatabaseAsync(info.Schema);
-            _lbl.Text = $"Aktywna baza: {info.Schema} — {_provider!.EngineLabel} {_provider.Version.Raw}";
+            _statusLabel.Text = $"Aktywna baza: {info.Schema} — {_provider!.EngineLabel} {_provider.Version.Raw}";
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
@@ -263,7 +263,7 @@ public sealed partial class MainForm : LocalizedForm
                 {
                     if (_busy) return;
                     await _conn.ChangeDatabaseAsync(info.Schema);
-                    _lbl.Text = $"Aktywna baza: {info.Schema}";
+                    _statusLabel.Text = $"Aktywna baza: {info.Schema}";
                 });
                 menu.Items.Add(new ToolStripSeparator());
                 AddMenu(menu, "Zrzut bazy do pliku SQL...", async () => await DumpDatabaseAsync(info.Schema));

@@ -68,7 +68,7 @@ public sealed partial class MainForm : LocalizedForm
     /// with the editor in the top panel and the results tabs in the bottom one.
     /// </summary>
     private readonly Control _sqlEditorPanel;   // splitter edytor | wyniki (widoczny tylko w trybie 3)
-    private readonly ToolStripStatusLabel _lbl = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly ToolStripStatusLabel _statusLabel = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStrip _tool = new();
     private readonly StatusStrip _status = new();
     private readonly SplitContainer _mainSplit;   // drzewo | treść
@@ -233,7 +233,7 @@ public sealed partial class MainForm : LocalizedForm
         _tool.ImageScalingSize = new Size(20, 20);
         // AutoSize lets the strip grow its height to fit the 20-pixel images set above.
         _tool.AutoSize = true;
-        _status.Items.Add(_lbl);
+        _status.Items.Add(_statusLabel);
 
         _tree.Dock = DockStyle.Fill;
         _tree.HideSelection = false;   // zaznaczony węzeł widoczny także bez focusu (menu kontekstowe!)
@@ -352,7 +352,7 @@ public sealed partial class MainForm : LocalizedForm
         _mainSplit.Panel2MinSize = 480;
         _mainSplit.SplitterDistance = 300;
 
-        _lbl.Text = "Wybierz sesję („Otwórz sesję”) lub utwórz nowe połączenie (Plik → Nowe połączenie…).";
+        _statusLabel.Text = "Wybierz sesję („Otwórz sesję”) lub utwórz nowe połączenie (Plik → Nowe połączenie…).";
         // Shown fires once after the window first appears, so the session dialog opens over a
         // visible main window instead of during construction.
         Shown += async (_, _) => await OpenSessionsAsync();
