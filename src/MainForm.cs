@@ -318,9 +318,9 @@ public sealed partial class MainForm : LocalizedForm
         _sqlEditorPanel = sqlEditorPanel;
 
         // Treść IDE obiektu (definicja / struktura / dane) renderowana w _contentHost.
-        var treeSide = new Panel { Dock = DockStyle.Fill };
-        treeSide.Controls.Add(_contentHost);
-        treeSide.Controls.Add(_modeStrip);
+        var contentSide = new Panel { Dock = DockStyle.Fill };
+        contentSide.Controls.Add(_contentHost);
+        contentSide.Controls.Add(_modeStrip);
 
         // Vertical orientation places the panels side by side, with the server tree in Panel1 on
         // the left and the content side in Panel2.
@@ -331,7 +331,7 @@ public sealed partial class MainForm : LocalizedForm
             SplitterDistance = 300,
         };
         _mainSplit.Panel1.Controls.Add(serverPanel);
-        _mainSplit.Panel2.Controls.Add(treeSide);
+        _mainSplit.Panel2.Controls.Add(contentSide);
 
         // BuildMenu must run before the menu is added to the form and before
         // RefreshContextualMenuState, because it fills _menu and sets the menu item fields used
