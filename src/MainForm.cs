@@ -69,7 +69,7 @@ public sealed partial class MainForm : LocalizedForm
     /// </summary>
     private readonly Control _sqlEditorPanel;   // splitter edytor | wyniki (widoczny tylko w trybie 3)
     private readonly ToolStripStatusLabel _statusLabel = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly ToolStrip _tool = new();
+    private readonly ToolStrip _toolbar = new();
     private readonly StatusStrip _status = new();
     private readonly SplitContainer _mainSplit;   // drzewo | treść
     private readonly ToolStrip _modeStrip = new();        // 4 przełączniki trybu okna
@@ -208,7 +208,7 @@ public sealed partial class MainForm : LocalizedForm
         var btnFormat = MakeIconButton(Icons.FormatSql(), "Format SQL", () => { FormatSqlEditor(); return Task.CompletedTask; });
         // Array order is the left-to-right button order; the row remarks only label groups, since
         // all items sit in this one ToolStrip.
-        _tool.Items.AddRange(new ToolStripItem[]
+        _toolbar.Items.AddRange(new ToolStripItem[]
         {
             _btnRefresh, _btnCancel, new ToolStripSeparator(),
             btnCut, btnCopy, btnPaste, _btnDelete, new ToolStripSeparator(),
@@ -229,10 +229,10 @@ public sealed partial class MainForm : LocalizedForm
             new ToolStripSeparator(), _btnRecPost, _btnRecCancel,
             new ToolStripSeparator(), btnFormat, _btnClear
         });
-        _tool.GripStyle = ToolStripGripStyle.Hidden;
-        _tool.ImageScalingSize = new Size(20, 20);
+        _toolbar.GripStyle = ToolStripGripStyle.Hidden;
+        _toolbar.ImageScalingSize = new Size(20, 20);
         // AutoSize lets the strip grow its height to fit the 20-pixel images set above.
-        _tool.AutoSize = true;
+        _toolbar.AutoSize = true;
         _status.Items.Add(_statusLabel);
 
         _tree.Dock = DockStyle.Fill;
@@ -342,7 +342,7 @@ public sealed partial class MainForm : LocalizedForm
         // is left.
         Controls.Add(_mainSplit);
         Controls.Add(_status);
-        Controls.Add(_tool);
+        Controls.Add(_toolbar);
         Controls.Add(_menu);
         MainMenuStrip = _menu;
 
