@@ -238,9 +238,8 @@ public sealed partial class MainForm : LocalizedForm
         {
             // When SelectedObjectInGrid finds nothing, a table node is built from the "Nazwa"
             // cell, so views picked this way are still opened as tables.
-            NodeInfo? n = SelectedObjectInGrid(grid) ??
-                new NodeInfo { Kind = NodeKind.Table, Schema = schema, Name = ObjectGridValue(grid, "Nazwa") };
-            OpenDataTab(n);
+            OpenDataTab(SelectedObjectInGrid(grid) ??
+                new NodeInfo { Kind = NodeKind.Table, Schema = schema, Name = ObjectGridValue(grid, "Nazwa") });
             return Task.CompletedTask;
         });
         AddItem(menu, "Pokaż definicję (Objekt IDE)", () =>
@@ -266,10 +265,9 @@ public sealed partial class MainForm : LocalizedForm
         });
         AddItem(menu, "Kopiuj nazwę", () =>
         {
-            NodeInfo? n = SelectedObjectInGrid(grid);
             // Falls back to the schema plus the grid's name cell when no object node can be
             // resolved from the selection.
-            string text = n?.FullName ?? schema + "." + ObjectGridValue(grid, "Nazwa");
+            string text = SelectedObjectInGrid(grid)?.FullName ?? schema + "." + ObjectGridValue(grid, "Nazwa");
             TryClipboardSetText(() => Clipboard.SetText(text));
             return Task.CompletedTask;
         }, Keys.Control | Keys.C);
