@@ -668,10 +668,9 @@ public sealed partial class MainForm : LocalizedForm
             _tree.Nodes.Add(root);
 
             using var scope = await OpenScopeAsync();
-            var provider = scope.Provider;
             // System schemas are excluded unless the option to show them is on.
             IEnumerable<string> excluded = _settings.ShowSystemDatabases ? Array.Empty<string>() : SystemSchemas;
-            var dbs = await provider.GetDatabasesAsync(excluded);
+            var dbs = await scope.Provider.GetDatabasesAsync(excluded);
             foreach (var db in dbs)
             {
                 // Database nodes use the database name as their schema and leave the name empty.
