@@ -57,7 +57,7 @@ public sealed partial class MainForm : LocalizedForm
         /// <summary>
         /// Edycja konta w formularzu UserForm; po zatwierdzeniu lista jest odświeżana.
         /// </summary>
-        internal async Task EditUserModifyAsync(UserAccount account)
+        internal async Task EditAccountAsync(UserAccount account)
         {
             try
             {
@@ -77,7 +77,7 @@ public sealed partial class MainForm : LocalizedForm
         /// <summary>
         /// Usuwanie konta/roli (DROP USER … / DROP ROLE …) po potwierdzeniu.
         /// </summary>
-        internal async Task EditUserDeleteAsync()
+        internal async Task DropSelectedAccountAsync()
         {
             if (SelectedAccount() is not UserAccount account)
                 return;

@@ -23,10 +23,10 @@ public sealed partial class MainForm
         public UserAccount? SelectedAccount() => list.SelectedIndices.Count == 1 ? accounts[list.SelectedIndices[0]] : null;
     }
 
-    private Task EditUserAsync(UserAccount account) => _usersPanel?.EditUserModifyAsync(account) ?? Task.CompletedTask;
+    private Task EditUserAsync(UserAccount account) => _usersPanel?.EditAccountAsync(account) ?? Task.CompletedTask;
 
     // The panel passes its selected account, which is the one SelectedAccount() gives the state.
-    private Task DropUserAsync(UserAccount account) => _usersPanel?.EditUserDeleteAsync() ?? Task.CompletedTask;
+    private Task DropUserAsync(UserAccount account) => _usersPanel?.DropSelectedAccountAsync() ?? Task.CompletedTask;
 
     private bool Confirm(string text) =>
         UiMessageBox.Show(this, text, "MySQLFront", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
