@@ -77,9 +77,9 @@ namespace MySQLFront {
     }
 
     /// <summary>
-    /// Reloads the connection state's grid; its kind picks the statement.
+    /// Reloads the system panel state's grid; its kind picks the statement.
     /// </summary>
-    private sealed partial class UserThreadsState {
+    private sealed partial class SystemPanelState {
     internal async Task RefreshAsync() {
       try {
         using var scope = await owner.OpenScopeAsync();

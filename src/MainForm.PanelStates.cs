@@ -104,7 +104,7 @@ public sealed partial class MainForm : LocalizedForm
     }
 
     #region PanelOperacjiPoloczen_UI
-    private sealed partial class UserThreadsState
+    private sealed partial class SystemPanelState
     {
         public DataGridView grid = null!;
         public ToolStripTextBox filter = null!;
