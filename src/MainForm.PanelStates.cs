@@ -137,15 +137,15 @@ public sealed partial class MainForm : LocalizedForm
         /// <summary>
         /// Zakończenie wybranego połączenia klienta (KILL) po potwierdzeniu.
         /// </summary>
-        internal async void EditKillClientExecute(object? s, EventArgs e)
+        internal async void HandleKillConnectionClick(object? s, EventArgs e)
         {
             if (grid.CurrentRow?.DataBoundItem is not DataRowView rowView) return;
             // The first column of the current row is taken as the connection identifier, and an
             // empty value ends the handler without asking.
-            var kill = Convert.ToString(rowView.Row[0]);
-            if (string.IsNullOrEmpty(kill)) return;
+            var connectionId = Convert.ToString(rowView.Row[0]);
+            if (string.IsNullOrEmpty(connectionId)) return;
 
-            if (UiMessageBox.Show(owner, $"Zakończyć połączenie o identyfikatorze {kill}?",
+            if (UiMessageBox.Show(owner, $"Zakończyć połączenie o identyfikatorze {connectionId}?",
                     "MySQLFront",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
@@ -154,7 +154,7 @@ public sealed partial class MainForm : LocalizedForm
                 using var scope = await owner.OpenScopeAsync();
                 // The identifier is converted to a number before it goes into the statement. A
                 // non-numeric value throws and is reported through the catch below.
-                using var cmd = new MySqlCommand($"KILL {Convert.ToInt64(kill)}", scope.Connection);
+                using var cmd = new MySqlCommand($"KILL {Convert.ToInt64(connectionId)}", scope.Connection);
                 await cmd.ExecuteNonQueryAsync();
                 await RefreshAsync();
             }
