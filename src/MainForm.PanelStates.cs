@@ -103,7 +103,6 @@ public sealed partial class MainForm : LocalizedForm
         }
     }
 
-    #region PanelOperacjiPoloczen_UI
     private sealed partial class SystemPanelState
     {
         public DataGridView grid = null!;
@@ -184,5 +183,4 @@ public sealed partial class MainForm : LocalizedForm
             return data;
         }
     }
-    #endregion
 }
