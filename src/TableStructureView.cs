@@ -105,16 +105,16 @@ public sealed class TableStructureView : LocalizedUserControl
         var fkPane = new GroupBox { Text = "Klucze obce", Dock = DockStyle.Fill };
         fkPane.Controls.Add(_fkGrid);
 
-        var rightSplit = new SplitContainer
+        var lowerSplit = new SplitContainer
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal
         };
-        rightSplit.Panel1.Controls.Add(idxPane);
-        rightSplit.Panel2.Controls.Add(fkPane);
+        lowerSplit.Panel1.Controls.Add(idxPane);
+        lowerSplit.Panel2.Controls.Add(fkPane);
 
         split.Panel1.Controls.Add(colsPane);
-        split.Panel2.Controls.Add(rightSplit);
+        split.Panel2.Controls.Add(lowerSplit);
         Controls.Add(split);
         // The tool strip is added after the split container, and WinForms docks the last-added
         // control first. As a result, the strip takes the top edge and the filled split container
