@@ -157,8 +157,7 @@ public sealed class ForeignKeyForm : LocalizedForm
 
         try
         {
-            var columns = await _provider.GetColumnsAsync(_schema, refTable);
-            foreach (var c in columns)
+            foreach (var c in await _provider.GetColumnsAsync(_schema, refTable))
                 _refColumns.Items.Add(c.Name);
         }
         catch (Exception ex)

@@ -296,8 +296,7 @@ namespace MySQLFront
             }
             // The new row is in the Added state, so SaveAsync turns it into an INSERT; its cells
             // start with the DataTable's column defaults.
-            var row = _data.NewRow();
-            _data.Rows.Add(row);
+            _data.Rows.Add(_data.NewRow());
             UpdateDirtyState();
             _grid.ClearSelection();
             // The new row is appended last, so this focuses that row's first cell for immediate
