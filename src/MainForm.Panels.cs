@@ -440,7 +440,7 @@ public sealed partial class MainForm : LocalizedForm
             // The user object carries the account's query and connection limits, and
             // GetUserPrivilegesAsync then fills in its privileges before the form loads.
             var user = new MySqlUser(ac.User, ac.Host)
-            { PasswordExpired = true, MaxQuestions = ac.MaxQueriesPerHour, MaxConnections = ac.MaxUserConnections };
+            { PasswordExpired = true, MaxQuestions = ac.MaxQueriesPerHour, MaxUserConnections = ac.MaxUserConnections };
             await _provider.GetUserPrivilegesAsync(user);
             using var form = new PrivilegesForm(user, true, active.Contains("ROLE_ADMIN"));
             await form.LoadAsync();

@@ -47,7 +47,7 @@ public sealed class PrivilegesForm : LocalizedForm
         limits.Controls.Add(new Label { Text = "Jednoczesnych połączeń:", AutoSize = true, Location = new Point(12, 53) });
         limits.Controls.Add(new Label { Text = "0 = bez ograniczenia (domyślnie).", AutoSize = true, ForeColor = SystemColors.GrayText, Location = new Point(12, 90) });
         _maxQuestions.Value = user.MaxQuestions;
-        _maxConnections.Value = user.MaxConnections;
+        _maxConnections.Value = user.MaxUserConnections;
         limits.Controls.Add(_maxQuestions);
         limits.Controls.Add(_maxConnections);
         tabs.TabPages.Add(rights);
@@ -105,8 +105,8 @@ public sealed class PrivilegesForm : LocalizedForm
             _user.Privileges.RemoveAll(revoke.Contains);
         if (_maxQuestions.Value != _user.MaxQuestions && await Run($"ALTER USER {account} WITH MAX_QUERIES_PER_HOUR @v", ("@v", (int)_maxQuestions.Value)))
             _user.MaxQuestions = (int)_maxQuestions.Value;
-        if (_maxConnections.Value != _user.MaxConnections && await Run($"ALTER USER {account} WITH MAX_USER_CONNECTIONS @v", ("@v", (int)_maxConnections.Value)))
-            _user.MaxConnections = (int)_maxConnections.Value;
+        if (_maxConnections.Value != _user.MaxUserConnections && await Run($"ALTER USER {account} WITH MAX_USER_CONNECTIONS @v", ("@v", (int)_maxConnections.Value)))
+            _user.MaxUserConnections = (int)_maxConnections.Value;
         if (_expired.Checked && !_user.PasswordExpired && await Run($"ALTER USER {account} PASSWORD EXPIRE"))
             _user.PasswordExpired = true;
         if (errors.Count == 0)

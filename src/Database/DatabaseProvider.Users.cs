@@ -15,7 +15,7 @@ public sealed class MySqlUser
     public string Host { get; }
     public bool PasswordExpired;
     public int MaxQuestions;
-    public int MaxConnections;
+    public int MaxUserConnections;
     /// <summary>Uprawnienia globalne (ON *.*), np. SELECT, CREATE USER.</summary>
     public List<string> Privileges { get; } = new();
     /// <summary>Provider, przez który konto wczytano i przez który formularz zapisuje zmiany.</summary>
@@ -136,7 +136,7 @@ public abstract partial class DatabaseProvider
             {
                 user.PasswordExpired = Convert.ToInt32(r.GetValue(0)) != 0;
                 user.MaxQuestions = Convert.ToInt32(r.GetValue(1));
-                user.MaxConnections = Convert.ToInt32(r.GetValue(2));
+                user.MaxUserConnections = Convert.ToInt32(r.GetValue(2));
             }
         using var priv = UserCommand("SELECT PRIVILEGE_TYPE FROM information_schema.USER_PRIVILEGES WHERE GRANTEE=@g",
             ("@g", "'" + user.User + "'@'" + user.Host + "'"));
