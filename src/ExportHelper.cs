@@ -145,8 +145,7 @@ public static class ExportHelper
     private static void WriteSqlInserts(DataTable table, string schema, string tableName, string path)
     {
         using var writer = new StreamWriter(path, false, new UTF8Encoding(true));
-        var columns = GetColumnNames(table);
-        var columnList = string.Join(", ", columns.ConvertAll(Sql.EscapeId));
+        var columnList = string.Join(", ", GetColumnNames(table).ConvertAll(Sql.EscapeId));
         foreach (DataRow row in table.Rows)
         {
             var values = new List<string>();
