@@ -135,8 +135,7 @@ namespace MySQLFront
             {
                 // A missing file or an empty root gives an empty list, not an error.
                 if (!File.Exists(FilePath)) return list;
-                var doc = XDocument.Load(FilePath);
-                var root = doc.Root;
+                var root = XDocument.Load(FilePath).Root;
                 if (root is null) return list;
                 foreach (var el in root.Elements("Account"))
                 {

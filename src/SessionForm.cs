@@ -120,7 +120,7 @@ public sealed class SessionForm : LocalizedForm
             ClientSize.Width - MarginX - btnCancel.Width,
             buttonsY);
 
-        var btnOpen = new Button
+        _btnOpen = new Button
         {
             Text = "Otwórz",
             Width = 96,
@@ -132,7 +132,6 @@ public sealed class SessionForm : LocalizedForm
             DialogResult = DialogResult.OK,
             Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
         };
-        _btnOpen = btnOpen;
         _btnOpen.FlatAppearance.BorderSize = 0;
         _btnOpen.FlatAppearance.MouseOverBackColor = AccentHover;
         // Open sits 8 pixels left of Cancel: 504 - 8 - 96 = 400.
