@@ -3,7 +3,7 @@ using MySQLFront.Database;
 
 namespace MySQLFront.Tests;
 
-/// <summary>Data mode, SQL files, import and export: J8, J11, J13.</summary>
+/// <summary>Data mode, SQL files, import and export.</summary>
 public class DataAndFilesTests
 {
     static readonly Func<Form, bool> OpenSession = f => Ui.Press(f, DialogResult.OK), Yes = f => Ui.Press(f, DialogResult.Yes);

@@ -1,6 +1,6 @@
 namespace MySQLFront.Tests;
 
-/// <summary>The object IDE mode and the SQL editor: J9, J10.</summary>
+/// <summary>The object IDE mode and the SQL editor.</summary>
 public class IdeAndEditorTests
 {
     static readonly Func<Form, bool> Ok = f => Ui.Press(f, DialogResult.OK);

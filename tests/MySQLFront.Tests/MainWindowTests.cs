@@ -1,6 +1,6 @@
 namespace MySQLFront.Tests;
 
-/// <summary>The main window as a user starts and drives it: J1, J2, J3, J15, J16.</summary>
+/// <summary>The main window as a user starts and drives it.</summary>
 public class MainWindowTests
 {
     internal static MainForm Open()

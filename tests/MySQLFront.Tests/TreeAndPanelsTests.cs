@@ -2,7 +2,7 @@ using System.Data;
 
 namespace MySQLFront.Tests;
 
-/// <summary>The object tree, the objects mode, the server panels and the start language: J4, J5, J6, J14.</summary>
+/// <summary>The object tree, the objects mode, the server panels and the start language.</summary>
 public class TreeAndPanelsTests
 {
     static readonly Func<Form, bool> OpenSession = f => Ui.Press(f, DialogResult.OK);

@@ -3,7 +3,7 @@ using MySqlConnector;
 
 namespace MySQLFront.Tests;
 
-/// <summary>J7: the users panel, the users and privileges dialog and the account queries.</summary>
+/// <summary>The users panel, the users and privileges dialog and the account queries.</summary>
 public class UsersTests
 {
     static ToolStripItem Find(Control root, string text) =>
