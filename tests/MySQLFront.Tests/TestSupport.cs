@@ -70,7 +70,7 @@ internal static class TestDb
 internal static class Ui
 {
     static Queue<Func<Form, bool>> _answers = new();
-    static HashSet<Form> _seen = new(), _visible = new();
+    static HashSet<Form> _answered = new(), _visible = new();
     static string? _stuck;
 
     static readonly Lazy<SynchronizationContext> Loop = new(() =>
@@ -105,7 +105,7 @@ internal static class Ui
         {
             if (!form.Modal || !form.Visible) continue;
             // A dialog is answered on the tick after it is first seen, once the work of its Shown event is done.
-            if (_visible.Add(form) || !_seen.Add(form)) continue;
+            if (_visible.Add(form) || !_answered.Add(form)) continue;
             if (!(_answers.Count > 0 && _answers.Dequeue()(form)))
                 form.DialogResult = Buttons(form).Any(b => b.DialogResult == DialogResult.No) ? DialogResult.No : DialogResult.Cancel;
         }
@@ -120,7 +120,7 @@ internal static class Ui
         loop.Post(async _ =>
         {
             _answers = new Queue<Func<Form, bool>>(answers);
-            _seen = new HashSet<Form>();
+            _answered = new HashSet<Form>();
             _visible = new HashSet<Form>();
             try { await body(); done.SetResult(true); }
             catch (Exception e) { done.SetException(e); }
