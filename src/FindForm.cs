@@ -42,14 +42,13 @@ public sealed class FindForm : LocalizedForm
         // The replace variant is 40 pixels taller to fit the extra row and wider for its two buttons.
         ClientSize = new Size(showReplace ? 560 : 430, showReplace ? 190 : 150);
 
-        var label = new Label
+        Controls.Add(new Label
         {
             Text = "Szukaj:",
             AutoSize = true,
             Location = new Point(12, 17),
             BackColor = Color.White
-        };
-        Controls.Add(label);
+        });
 
         _input = new TextBox
         {

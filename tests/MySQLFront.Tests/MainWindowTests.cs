@@ -112,8 +112,7 @@ public class MainWindowTests
         },
         f => Ui.Press(f, DialogResult.Yes));
 
-        var loaded = SessionStore.Load();
-        var kept = Assert.Single(loaded);
+        var kept = Assert.Single(SessionStore.Load());
         Assert.Equal(("pierwsza", "localhost", "tajne-hasło", "/etc/ssl/ca.pem", 42),
             (kept.Name, kept.Host, kept.Password, kept.SslCa, kept.ConnectionTimeout));
         Assert.DoesNotContain("tajne", File.ReadAllText(SessionStore.FilePath));
