@@ -94,7 +94,7 @@ public sealed partial class MainForm : LocalizedForm
         // ================= Szukaj =================
         var search = new ToolStripMenuItem("&Szukaj");
         search.DropDownItems.Add(MenuItem("&Szukaj...", Keys.Control | Keys.F, (_, _) => ShowFind(false, false)));
-        // Zastąp passes withReplace: true, while Szukaj passes false for both flags.
+        // Zastąp passes replace: true, while Szukaj passes false for both flags.
         search.DropDownItems.Add(MenuItem("Zas&tąp...", Keys.Control | Keys.R, (_, _) => ShowFind(false, true)));
         search.DropDownItems.Add(MenuItem("Szukaj &następnego", Keys.F3, (_, _) => FindNext()));
         _menu.Items.Add(search);

@@ -67,7 +67,7 @@ public sealed partial class MainForm : LocalizedForm
     /// Declared as Control but always holds the horizontal SplitContainer built in the constructor,
     /// with the editor in the top panel and the results tabs in the bottom one.
     /// </summary>
-    private readonly Control _sqlEditorPanel;   // splitter edytor | wyniki (widoczny tylko w trybie 3)
+    private readonly Control _sqlEditorPanel;   // splitter edytor | wyniki (widoczny tylko w trybie SqlEditor)
     private readonly ToolStripStatusLabel _statusLabel = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStrip _toolbar = new();
     private readonly StatusStrip _status = new();
